@@ -1,0 +1,7 @@
+namespace Fenvito.Interfaces
+{
+	/// <summary>
+	/// Handler signature for the IncomingCall event of ITelephony.
+	/// </summary>
+	public delegate void IncomingCallEventHandler(object sender, IncomingCallEventArgs e);
+}
