@@ -14,10 +14,12 @@ namespace Examples
 			{
 				case "bzip2":
 					return Bzip2(args[1]);
+				case "licence":
+					return Licence(args.Length > 1 ? args[1] : "127.0.0.1");
 				case "call":
 					return IncomingCall(args.Length > 1 ? args[1] : null);
 				default:
-					Console.WriteLine("usage: Examples.exe bzip2 FILE | call [NUMBER]");
+					Console.WriteLine("usage: Examples.exe bzip2 FILE | call [NUMBER] | licence [SERVER]");
 					return 1;
 			}
 		}
@@ -40,6 +42,32 @@ namespace Examples
 			}
 			Console.WriteLine("{0}.bz2: {1} bytes packed, {2} bytes read back", filename, new FileInfo(filename + ".bz2").Length, count);
 			return count == data.Length ? 0 : 1;
+		}
+		#endregion
+
+		#region licence
+		static int Licence(string server)
+		{
+			var dbc = new DatabaseLibrary.DB_Connection("mandanten", server, 3306, "root", "");
+			var user = new CallaTia.Benutzerverwaltung.User2(dbc, Environment.UserName, 1, 1, DateTime.Now, null);
+			if (!CallaTia.Lizenzen.Init(user))
+			{
+				Console.WriteLine("Init failed");
+				return 1;
+			}
+			Console.WriteLine("Licences (code, name, count, in use):");
+			foreach (System.Collections.ArrayList row in CallaTia.Lizenzen.GetLicenseList())
+				Console.WriteLine("  {0}  {1}  {2}  {3}", row[0], row[1], row[2], row[3]);
+
+			var wawi = CallaTia.Lizenzen.OpenLicense(CallaTia.LizenzTyp.WaWi);
+			string code = CallaTia.LicenseStatusHelper.GetStatusCode(CallaTia.Lizenzen.HASP_LicenseStatus);
+			Console.WriteLine("Dongle licence WaWi: {0}, status {1} ({2})", wawi == null ? "refused" : "open", CallaTia.Lizenzen.HASP_LicenseStatus, code);
+			if (wawi == null)
+				new CallaTia.LicenseException(CallaTia.LizenzTyp.WaWi, code);
+
+			var upd = CallaTia.Lizenzen.OpenLicense(CallaTia.LizenzTyp.Update_Management);
+			Console.WriteLine("Update_Management: {0}", upd != null && upd.bValid ? "open" : "refused");
+			return 0;
 		}
 		#endregion
 

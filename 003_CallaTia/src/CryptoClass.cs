@@ -166,6 +166,18 @@ namespace CallaTia
         }
 
 
+        /// <summary>
+        /// Scrambles the bytes in place with the key; the same call undoes it.
+        /// </summary>
+        internal static void Wurschdel(byte[] data, string key)
+        {
+            byte[] k = Encoding.UTF8.GetBytes(key);
+            if (k.Length == 0)
+                return;
+            for (int i = 0; i < data.Length; i++)
+                data[i] ^= (byte)(k[i % k.Length] + i);
+        }
+
         public static SecureString GetSecureString_RO(ref char[] ca)
         {
             SecureString ss = new SecureString();

@@ -33,7 +33,8 @@ namespace CallaTia {
         Frei = -1,
         Ungültig = 0,
         Gültig = 1,
-        TempGültig = 2
+        TempGültig = 2,
+        BlockiertVorBenutzungsstart = 3
     }
 
     /// <summary>
@@ -183,5 +184,10 @@ namespace CallaTia {
         /// 65535 = 0xFFFF carries no flags and no package, only the low 16 bits.
         /// </summary>
         Update_Management = 65535,
+
+        /// <summary>
+        /// Mask of the additional-module bits.
+        /// </summary>
+        Subsidiary = (uint)eZusatzmodul.Mask,
     }
 }

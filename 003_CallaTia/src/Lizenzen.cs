@@ -235,7 +235,7 @@ namespace CallaTia
             liz = new Dictionary<LizenzTyp, Lizenz>();
 
 
-            if(dbc.getDB_Type != DB_TYPE.Ext_FenvitoDB)
+            if(dbc.getDB_Type == DB_TYPE.Ext_FenvitoDB)
             {
                 throw new ArgumentException(Sprachtools.Translate(@"Bitte den Wert für die 'aliveCondition' überprüfen"));
             }

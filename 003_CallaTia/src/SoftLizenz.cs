@@ -24,7 +24,7 @@ namespace CallaTia
 			}
 			else if (FeatureID == -3)
 			{
-				this.lizenzStatus = (flag ? SoftLizenzStatus.OK : SoftLizenzStatus.Ungültig);
+				this.lizenzStatus = (flag ? SoftLizenzStatus.Gültig : SoftLizenzStatus.Ungültig);
 			}
 			else
 			{
@@ -46,7 +46,7 @@ namespace CallaTia
 			// Reads the still-default MinValue; overwritten after the check below.
 			this.validTo = this.ValidTo;
 			this.Name = Name;
-			this.lizenzStatus = (string.IsNullOrEmpty(this.FeatureKey) ? SoftLizenzStatus.Ungültig : (Lizenzen.CheckExtendedFeature(-3, this.FeatureKey) ? SoftLizenzStatus.OK : SoftLizenzStatus.Ungültig));
+			this.lizenzStatus = (string.IsNullOrEmpty(this.FeatureKey) ? SoftLizenzStatus.Ungültig : (Lizenzen.CheckExtendedFeature(-3, this.FeatureKey) ? SoftLizenzStatus.Gültig : SoftLizenzStatus.Ungültig));
 			// Must follow the -3 check, which presumably fills this shared value.
 			this.validTo = Lizenzen.helperSoftLizenz_ValidTo;
 		}

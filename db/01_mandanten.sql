@@ -1,0 +1,38 @@
+-- The central database: the licence tables (CallaTia) and the tenant list (Mandanten_Support).
+CREATE DATABASE IF NOT EXISTS mandanten;
+USE mandanten;
+
+CREATE TABLE IF NOT EXISTS lizenzen_v4 (
+	LizenzCode INT NOT NULL,
+	Programm INT NOT NULL,
+	Lizenzen INT NOT NULL DEFAULT 0,
+	aBezeichnung VARCHAR(100) NOT NULL DEFAULT '',
+	PRIMARY KEY (LizenzCode, Programm)
+);
+
+CREATE TABLE IF NOT EXISTS aktive_lizenzen_v4 (
+	LizenzCode INT NOT NULL,
+	Programm INT NOT NULL,
+	UID VARCHAR(40) NOT NULL,
+	aUser VARCHAR(100) NOT NULL DEFAULT '',
+	UserID INT NOT NULL DEFAULT 0,
+	aMandant VARCHAR(100) NOT NULL DEFAULT '',
+	dateAktiviert DATETIME NULL,
+	MandConnID INT NOT NULL DEFAULT 0,
+	dateAlive DATETIME NULL,
+	aBezeichnung VARCHAR(100) NOT NULL DEFAULT '',
+	aSprache VARCHAR(20) NULL,
+	KEY (LizenzCode, UID, aMandant, UserID)
+);
+
+CREATE TABLE IF NOT EXISTS seckeytable_v4 (
+	Key1 VARCHAR(100) NOT NULL,
+	Key2 INT NOT NULL,
+	dateValidTo DATETIME NULL,
+	aName VARCHAR(100) NOT NULL DEFAULT '',
+	blobLicense BLOB NULL,
+	PRIMARY KEY (Key1, Key2)
+);
+
+GRANT SELECT, INSERT, UPDATE, DELETE ON mandanten.* TO 'client'@'%';
+GRANT SELECT, INSERT, UPDATE, DELETE ON mandanten.* TO 'client'@'localhost';
