@@ -59,6 +59,7 @@ namespace DatabaseLibrary
 			csb.AllowZeroDateTime = false;
 			csb.ConvertZeroDateTime = true;
 			csb.CharacterSet = "utf8mb4";
+			csb.AllowUserVariables = true;
 			conn = new MySqlConnection(csb.ConnectionString);
 			conn.Open();
 		}

@@ -219,13 +219,22 @@ namespace DatabaseLibrary
 
 		public string GetString(string name)
 		{
-			return Text(GetValue(name)) ?? "";
+			return GetString(GetOrdinal(name));
+		}
+
+		public string GetString(int ordinal)
+		{
+			return Text(GetValue(ordinal)) ?? "";
 		}
 
 		public int GetInt32(string name)
 		{
-			object o = GetValue(name);
-			return o == null ? 0 : Convert.ToInt32(o);
+			return GetNullsafeInt(GetOrdinal(name));
+		}
+
+		public int GetInt32(int ordinal)
+		{
+			return GetNullsafeInt(ordinal);
 		}
 
 		public int GetNullsafeInt(int ordinal)

@@ -24,6 +24,32 @@ static class Db
 		dbc.Close();
 		return Root(database);
 	}
+
+	/// <summary>
+	/// A fresh database with the tables of db/templates/NAME.sql, and more statements after them.
+	/// </summary>
+	public static DB_Connection Fresh(string database, string template, params string[] more)
+	{
+		DB_Connection dbc = Fresh(database);
+		string dir = AppDomain.CurrentDomain.BaseDirectory;
+		while (!System.IO.Directory.Exists(System.IO.Path.Combine(dir, "db", "templates")))
+			dir = System.IO.Path.GetDirectoryName(dir.TrimEnd('/'));
+		string sql = System.IO.File.ReadAllText(System.IO.Path.Combine(dir, "db", "templates", template + ".sql"));
+		foreach (string statement in sql.Split(';'))
+		{
+			if (statement.Trim() != "")
+			{
+				dbc.EnableExceptions();
+				dbc.nonquery(statement);
+			}
+		}
+		foreach (string statement in more)
+		{
+			dbc.EnableExceptions();
+			dbc.nonquery(statement);
+		}
+		return dbc;
+	}
 }
 
 /// <summary>
@@ -43,7 +69,9 @@ static class Dialogs
 				if (f.Modal && f.Visible)
 				{
 					count++;
-					f.DialogResult = answer(f);
+					DialogResult r = answer(f);
+					if (r != DialogResult.None)
+						f.DialogResult = r;
 					break;
 				}
 			}
@@ -59,5 +87,23 @@ static class Dialogs
 			t.Dispose();
 		}
 		return count;
+	}
+
+	/// <summary>
+	/// Answers a file dialog: types the file name and presses its accept button.
+	/// </summary>
+	public static DialogResult FileName(Form f, string path)
+	{
+		foreach (Control c in f.Controls)
+		{
+			if (c is ComboBox && c.Left > 0 && ((ComboBox)c).DropDownStyle == ComboBoxStyle.DropDown && c.GetType() == typeof(ComboBox))
+				c.Text = path;
+		}
+		foreach (Control c in f.Controls)
+		{
+			if (c is Button && (c.Text == "Save" || c.Text == "Open"))
+				((Button)c).PerformClick();
+		}
+		return DialogResult.None;
 	}
 }

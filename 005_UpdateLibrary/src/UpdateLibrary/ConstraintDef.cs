@@ -282,11 +282,11 @@ namespace UpdateLibrary
 			}
 			sb[sb.Length - 1] = ')';
 
-			if (Delete != Integrity.NoAction)
+			if (Delete != Integrity.None)
 			{
 				sb.Append(" ON DELETE " + Restriction_Assembler(Delete));
 			}
-			if (Update != Integrity.NoAction)
+			if (Update != Integrity.None)
 			{
 				sb.Append(" ON UPDATE " + Restriction_Assembler(Update));
 			}

@@ -73,7 +73,7 @@ namespace UpdateLibrary
             // Die Wörter KEY und INDEX sind austauschbar, jedoch bildet INDEX das Optische ab
             if (s.IndexOf("KEY") == 0)
             {
-                if (KeyType == KeyType.None)
+                if (KeyType == KeyType.Unknown)
                     KeyType = KeyType.Alternate;    // default für KEY
 
                 // die 3 Zeichen abschneiden ....
@@ -81,7 +81,7 @@ namespace UpdateLibrary
             }
             else if (s.IndexOf("INDEX") == 0)
             {
-                if (KeyType == KeyType.None)
+                if (KeyType == KeyType.Unknown)
                     KeyType = KeyType.Index;        // default für INDEX
 
                 // ... und die 5 Zeichen, da länger

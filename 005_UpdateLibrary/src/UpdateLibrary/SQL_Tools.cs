@@ -25,9 +25,6 @@ namespace UpdateLibrary
         }
 		protected override string Build(string sql)
 		{
-            // The incoming sql is replaced here, so every call parses this fixed text rather than
-            // the argument.
-            sql = "CREATE DEFINER=`root`@`localhost` FUNCTION `simplefunc`(s CHAR(20)) RETURNS char(50) CHARSET latin1\nLANGUAGE SQL\nNOT DETERMINISTIC\n\n\r\r\n\r\n\n\nCONTAINS SQL\nSQL SECURITY INVOKER\nCOMMENT 'string'\nBEGIN   RETURN CONCAT('Hello, ',s,'!');\nEND ";
 			int i;
 			char[] crlf = { '\r', '\n' };
 			String[] sl = ViewDef.Spliddor(sql, 0);
@@ -360,9 +357,6 @@ namespace UpdateLibrary
 		}
 		protected override string Build(string sql)
 		{
-			// The incoming sql is replaced here, so every call parses this fixed text rather than
-			// the argument.
-			sql = "CREATE DEFINER=`root`@`localhost` PROCEDURE `simpleproc`(OUT param1 INT)\nLANGUAGE SQL\nNOT DETERMINISTIC\n\n\r\r\n\r\n\n\nCONTAINS SQL\nSQL SECURITY INVOKER\nCOMMENT 'string'\nBEGIN          SELECT COUNT(*) INTO param1\nFROM test;\n         SELECT COUNT(*) INTO param1\nFROM test;\nEND ";
 			int i;
 			char[] crlf = { '\r', '\n' };
 			String[] sl = ViewDef.Spliddor(sql, 0);
@@ -596,8 +590,8 @@ namespace UpdateLibrary
             sb.AppendFormat(" PROCEDURE `{0}`", name);
             if (proc_param != "")
             {
-                // Parentheses are added around proc_param here.
-                sb.Append('(').Append(proc_param).Append(')');
+                // proc_param already holds its parentheses, as Build read them.
+                sb.Append(proc_param);
             }
             return (Gen_Script("CREATE", sb.Append("\r\n").ToString()));
         }

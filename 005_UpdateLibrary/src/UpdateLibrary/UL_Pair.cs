@@ -13,7 +13,8 @@ namespace UpdateLibrary
 		Add=4,Drop=5,
 		Modify=6,Ren_Mdfy=7,
 		Rename=8,Updated=9,
-		Ignore=10
+		Ignore=10,
+		Custom_Drop=11
 	}
 
 	/// <summary>
