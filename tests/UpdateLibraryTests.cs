@@ -73,4 +73,194 @@ public class UpdateLibraryTests
 		Assert.NotEqual("", x.ErrorMsg);
 		Assert.Equal("1", dbc.gettext("SELECT COUNT(*) FROM benutzerreport"));
 	}
+
+	/// <summary>
+	/// The reference database of version 4.1.0: kunde renamed to kunden with nam renamed to name,
+	/// lager changed (menge, ort, keys, a foreign key to kunden), artikel added, altlast dropped.
+	/// </summary>
+	static DB_Connection Reference()
+	{
+		return Db.Fresh("upd_neu", "tenant",
+			"INSERT INTO mandant (aName,aFenvitoVersion) VALUES ('Referenz','4.1.0')",
+			"CREATE TABLE kunden (KundeID INT NOT NULL AUTO_INCREMENT, name VARCHAR(80) NOT NULL DEFAULT '', PRIMARY KEY (KundeID)) ENGINE=InnoDB DEFAULT CHARSET=latin1",
+			"CREATE TABLE lager (LagerID INT NOT NULL AUTO_INCREMENT, KundeID INT NULL, menge DECIMAL(10,2) NOT NULL DEFAULT 0.00, ort VARCHAR(40) NOT NULL DEFAULT '', PRIMARY KEY (LagerID), KEY ix_ort (ort), CONSTRAINT fk_lager_kunde FOREIGN KEY (KundeID) REFERENCES kunden (KundeID) ON DELETE CASCADE) ENGINE=InnoDB DEFAULT CHARSET=latin1",
+			"CREATE TABLE artikel (ArtikelID INT NOT NULL AUTO_INCREMENT, aName VARCHAR(80) NOT NULL DEFAULT '', PRIMARY KEY (ArtikelID), UNIQUE KEY ux_name (aName), KEY ix_name (aName)) ENGINE=InnoDB DEFAULT CHARSET=latin1");
+	}
+
+	static DB_Connection Tenant(string name)
+	{
+		string[] more = new string[] {
+			"INSERT INTO mandant (aName,aFenvitoVersion) VALUES ('Mandant','4.0.0')",
+			"INSERT INTO bereiche (BereicheID,aBez) VALUES (0,'Alle')",
+			"CREATE TABLE kunde (KundeID INT NOT NULL AUTO_INCREMENT, nam VARCHAR(80) NOT NULL DEFAULT '', PRIMARY KEY (KundeID)) ENGINE=InnoDB DEFAULT CHARSET=latin1",
+			"INSERT INTO kunde (nam) VALUES ('Huber')",
+			"CREATE TABLE lager (LagerID INT NOT NULL AUTO_INCREMENT, KundeID INT NULL, menge INT NOT NULL DEFAULT 0, alt VARCHAR(10) NOT NULL DEFAULT '', PRIMARY KEY (LagerID), KEY ix_alt (alt)) ENGINE=InnoDB DEFAULT CHARSET=latin1",
+			"INSERT INTO lager (KundeID,menge,alt) VALUES (1,5,'Halle')",
+			"CREATE TABLE altlast (ID INT NOT NULL, PRIMARY KEY (ID)) ENGINE=InnoDB DEFAULT CHARSET=latin1",
+			reportTables[0], reportTables[1] };
+		return Db.Fresh(name, "tenant", more);
+	}
+
+	static string Structure(DB_Connection dbc)
+	{
+		DatabaseDef d = new DatabaseDef();
+		d.Build(dbc, "SHOW FULL TABLES");
+		string s = "";
+		foreach (TableDef td in d.tblDef)
+		{
+			s += td.Create_Script() + "\n";
+			foreach (ConstraintDef cd in td.Constraints)
+				s += cd.Add_Script(ref td.constraintNames);
+		}
+		return s;
+	}
+
+	/// <summary>
+	/// Makes the update package 4.1.0 in the program folder from the reference, a tenant and the
+	/// update database, as the package maker drives Database_Pair.
+	/// </summary>
+	static Database_Pair MakePackage()
+	{
+		string xbr = File.ReadAllText(ExportReport());
+		DB_Connection upd = Db.Fresh("upd_upd", "update",
+			"INSERT INTO updates (aVersion) VALUES ('4.1.0')",
+			"INSERT INTO scripts (UpdateID,Position,Statements) VALUES (1,0,'UPDATE bereiche SET aBez=''Wurzel'' WHERE BereicheID=0;')",
+			"INSERT INTO tabellen_zuo (UpdateID,aName,aName_Neu) VALUES (1,'kunde','kunden'),(1,'altlast','')",
+			"INSERT INTO felder_zuo (TabelleID,aName,aName_Neu) VALUES (1,'nam','name')");
+		upd.nonquery("INSERT INTO xbr (UpdateID,XML) VALUES (1,@p0)", new Parameter("p0", xbr));
+		foreach (string f in Directory.GetFiles(temp, "DBUpdate_4-1-0*"))
+			File.Delete(f);
+		Database_Pair dp = new Database_Pair(Reference(), Tenant("upd_alt"), upd, "4.1.0", false, false, true, false, false);
+		int steps = 0;
+		dp.Progress += (s, e) => steps++;
+		Assert.Equal(0, Dialogs.Answer(() =>
+		{
+			dp.Scipts_n_Mapping_LoadStream(false, true, "4.1.0");
+			Assert.False(dp.tabula_rasa(true));
+			// The maker pairs the old field lager.alt with the new lager.ort, then compares again.
+			int lager = Array.FindIndex(dp.tab_pairs, tp => tp.A.Name == "lager");
+			dp.Add_FieldPair(lager, dp.tab_pairs[lager].N.sl_fielddef["ort"], dp.tab_pairs[lager].A.sl_fielddef["alt"]);
+			Assert.False(dp.tabula_rasa(false));
+			dp.SaveZ("4.1.0");
+		}, f => DialogResult.Cancel));
+		Assert.True(steps > 0);
+		return dp;
+	}
+
+	[Fact]
+	public void Package_IsWrittenWithScriptAndMappings()
+	{
+		Database_Pair dp = MakePackage();
+		foreach (string kind in new string[] { "N", "TFM", "SCR", "XBR" })
+			Assert.True(File.Exists(temp + "DBUpdate_4-1-0_" + kind + ".bzx"), kind);
+		string script = File.ReadAllText(dp.UpdatePath + "_0.sql") + File.ReadAllText(dp.UpdatePath + "_1.sql");
+		Assert.Contains("RENAME TABLE `kunde` TO `kunden`;", script);
+		Assert.Contains("CHANGE COLUMN `nam` `name` varchar(80)", script);
+		Assert.Contains("MODIFY COLUMN `menge` decimal(10,2)", script);
+		Assert.Contains("DROP TABLE `altlast`;", script);
+		Assert.Contains("CHANGE COLUMN `alt` `ort` varchar(40)", script);
+		Assert.Contains("DROP KEY `ix_alt`", script);
+		Assert.Contains("CREATE TABLE `artikel`", script);
+		Assert.Contains("ADD CONSTRAINT  `fk_lager_kunde` FOREIGN KEY (`KundeID`) REFERENCES `kunden` (`KundeID`) ON DELETE CASCADE", script);
+		Assert.Contains("UPDATE bereiche SET aBez='Wurzel'", script);
+		Assert.Contains("$DLL_4$;", script);
+		Assert.EndsWith("UPDATE mandant SET aFenvitoVersion='4.1.0';", script.Trim());
+
+		// SaveZ keeps kunde, adds lager with its new field mapping and drops the empty altlast row.
+		DB_Connection upd = Db.Root("upd_upd");
+		Assert.Equal("kunde>kunden,lager>", upd.gettext("SELECT GROUP_CONCAT(CONCAT(aName,'>',aName_Neu) ORDER BY aName) FROM tabellen_zuo"));
+		Assert.Equal("alt>ort,nam>name", upd.gettext("SELECT GROUP_CONCAT(CONCAT(aName,'>',aName_Neu) ORDER BY aName) FROM felder_zuo"));
+
+		// artikel has two keys over the same column.
+		Assert.Contains("artikel:  ux_name  ->  aName.", dp.aldup);
+		Assert.Contains("artikel:  ix_name  ->  aName.", dp.aldup);
+		dp.ExportForeignKeys(temp + "fk.txt");
+		Assert.Equal(new string[] { "kunden (KundeID):", "\t\tlager  KundeID", "" }, File.ReadAllLines(temp + "fk.txt"));
+	}
+
+	[Fact]
+	public void Autopilot_UpdatesTenantFromPackage()
+	{
+		MakePackage();
+		DB_Connection tenant = Tenant("upd_t1");
+		Database_Pair dp = new Database_Pair(null, tenant, null, "4.1.0", true, true, false, false, false);
+		dp.Progress += (s, e) => { };
+		Assert.Equal(0, Dialogs.Answer(() =>
+		{
+			dp.Scipts_n_Mapping_LoadStream(true, false, "4.1.0");
+			Assert.True(dp.bDeserializeN);
+			Assert.False(dp.tabula_rasa(true));
+			Assert.False(dp.AllEqual);
+			Assert.True(dp.DoUpdateDatabase());
+		}, f => DialogResult.Cancel));
+
+		tenant = Db.Root("upd_t1");
+		Assert.Equal(Structure(Reference()), Structure(tenant));
+		Assert.Equal("4.1.0", tenant.gettext("SELECT aFenvitoVersion FROM mandant"));
+		Assert.Equal("Huber|5.00|Halle", tenant.gettext("SELECT CONCAT_WS('|',k.name,l.menge,l.ort) FROM kunden k JOIN lager l ON l.KundeID=k.KundeID"));
+		Assert.Equal("4.1.0|DB-Update", tenant.gettext("SELECT CONCAT_WS('|',aVersion,aBemerkung) FROM dbwartung"));
+		// The stored script of position 0 and the support stage 4 (Bereiche) ran.
+		Assert.Equal("0:Wurzel,1:Unternehmen", tenant.gettext("SELECT GROUP_CONCAT(CONCAT(BereicheID,':',aBez) ORDER BY BereicheID) FROM bereiche"));
+		AssertReportImported(tenant);
+
+		// Now equal: nothing to do.
+		Database_Pair again = new Database_Pair(null, tenant, null, "4.1.0", true, true, false, false, false);
+		again.Progress += (s, e) => { };
+		Assert.Equal(0, Dialogs.Answer(() =>
+		{
+			again.Scipts_n_Mapping_LoadStream(true, false, "4.1.0");
+			Assert.True(again.tabula_rasa(true));
+		}, f => DialogResult.Cancel));
+		Assert.True(again.AllEqual);
+	}
+
+	[Fact]
+	public void Definitions_ParseAndScriptsRunOnMariaDB()
+	{
+		DB_Connection dbc = Db.Fresh("upd_defs", "tenant",
+			"CREATE TABLE k (KundeID INT NOT NULL AUTO_INCREMENT, nam VARCHAR(50) DEFAULT NULL, PRIMARY KEY (KundeID)) ENGINE=InnoDB DEFAULT CHARSET=latin1",
+			"CREATE VIEW v AS SELECT nam FROM k WHERE KundeID > 1 WITH CASCADED CHECK OPTION",
+			"CREATE PROCEDURE p(OUT x INT) COMMENT 'Anzahl; Kunden' BEGIN SELECT COUNT(*) INTO x FROM k; END",
+			"CREATE FUNCTION f(s CHAR(20)) RETURNS CHAR(50) DETERMINISTIC BEGIN RETURN CONCAT('Hallo, ', s); END");
+		ViewDef v = new ViewDef(dbc, "v");
+		ProcedureDef p = new ProcedureDef(dbc, "p");
+		FunctionDef f = new FunctionDef(dbc, "f");
+		Assert.Equal("v", v.Name);
+		Assert.Equal("CASCADED", v.check_option);
+		Assert.Equal("p", p.Name);
+		Assert.Equal("(OUT x INT)", p.proc_param);
+		Assert.Equal("'Anzahl; Kunden'", p.comment);
+		Assert.Equal("f", f.Name);
+		Assert.Equal("(s CHAR(20))", f.func_param);
+
+		foreach (string sql in new string[] { v.Drop_Script(), p.Drop_Script(), f.Drop_Script() })
+			Assert.Equal(0, dbc.nonquery(sql));
+		dbc.EnableExceptions();
+		dbc.nonquery(v.Create_Script());
+		dbc.EnableExceptions();
+		dbc.nonquery(p.Create_Script());
+		dbc.EnableExceptions();
+		dbc.nonquery(f.Create_Script());
+		dbc.EnableExceptions();
+		dbc.nonquery(v.Alter_Script());
+		Assert.Equal("Hallo, Welt", dbc.gettext("SELECT f('Welt')"));
+		Assert.Equal(v.definition, new ViewDef(dbc, "v").definition);
+		Assert.Equal(p.definition, new ProcedureDef(dbc, "p").definition);
+
+		TableDef t = new TableDef(dbc, "k");
+		dbc.EnableExceptions();
+		dbc.nonquery(t.Alter_Script());
+		dbc.EnableExceptions();
+		dbc.nonquery(t.Drop_Script().Replace("`k`", "`v`").Replace("TABLE", "VIEW"));
+		dbc.nonquery(t.Drop_Script());
+		dbc.EnableExceptions();
+		dbc.nonquery(t.Create_Script());
+		Assert.Equal(t.Create_Script(), new TableDef(dbc, "k").Create_Script());
+
+		// Unknown tokens are rejected.
+		Assert.Throws<Exception>(() => new FunctionDef("CREATE FUNCTION `g`() SOMETHING INT BEGIN RETURN 1; END"));
+		Assert.Throws<Exception>(() => new TableDef("CREATE TABLE `x` (\n  `a` int(11) NOT NULL WHATEVER,\n) ENGINE=InnoDB"));
+		Assert.Throws<Exception>(() => new TableDef("CREATE TABLE `x` (\n  `a` int(11),\n  INDEX (`a`)\n) ENGINE=InnoDB"));
+		Assert.Throws<Exception>(() => new TableDef("CREATE TABLE `x` (\n  `a` int(11)\n) ENGINE=Papier"));
+	}
 }

@@ -166,7 +166,7 @@ namespace UpdateLibrary
 				sb.Append("  DEFINER=" + definer + "\r\n");
 			if (security_type != "")
 				sb.Append("  SQL SECURITY " + security_type+"\r\n");
-			sb.Append("  VIEW `" + Name + "`\r\n");
+			sb.Append("  VIEW `" + Name + "` AS\r\n");
 			sb.Append("  " + definition + "\r\n");
 			if (check_option != "")
 				sb.Append("  WITH " + check_option + " CHECK OPTION");
@@ -472,6 +472,7 @@ namespace UpdateLibrary
 		{
 			Old_Name = "";
 			Tag = StatusTag.None;
+			constraintNames.Clear();
 			if (primary != null)
 				primary.Tag = StatusTag.None;
 			if (autoinc != null)
