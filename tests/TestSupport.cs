@@ -59,21 +59,30 @@ static class Dialogs
 {
 	public static int Answer(Action call, Func<Form, DialogResult> answer)
 	{
-		int count = 0;
+		System.Collections.Generic.HashSet<Form> seen = new System.Collections.Generic.HashSet<Form>();
+		Exception failed = null;
 		Timer t = new Timer();
 		t.Interval = 50;
 		t.Tick += (s, e) =>
 		{
+			// The topmost modal window is the one that waits for an answer.
+			Form top = null;
 			foreach (Form f in Application.OpenForms)
-			{
 				if (f.Modal && f.Visible)
-				{
-					count++;
-					DialogResult r = answer(f);
-					if (r != DialogResult.None)
-						f.DialogResult = r;
-					break;
-				}
+					top = f;
+			if (top == null || failed != null)
+				return;
+			seen.Add(top);
+			try
+			{
+				DialogResult r = answer(top);
+				if (r != DialogResult.None)
+					top.DialogResult = r;
+			}
+			catch (Exception x)
+			{
+				failed = x;
+				top.DialogResult = DialogResult.Cancel;
 			}
 		};
 		t.Start();
@@ -86,7 +95,9 @@ static class Dialogs
 			t.Stop();
 			t.Dispose();
 		}
-		return count;
+		if (failed != null)
+			throw new Exception("Dialog: " + failed.Message, failed);
+		return seen.Count;
 	}
 
 	/// <summary>

@@ -75,19 +75,19 @@ public class UpdateLibraryTests
 	}
 
 	/// <summary>
-	/// The reference database of version 4.1.0: kunde renamed to kunden with nam renamed to name,
+	/// The reference database of the new version: kunde renamed to kunden with nam renamed to name,
 	/// lager changed (menge, ort, keys, a foreign key to kunden), artikel added, altlast dropped.
 	/// </summary>
-	static DB_Connection Reference()
+	static DB_Connection Reference(string version)
 	{
 		return Db.Fresh("upd_neu", "tenant",
-			"INSERT INTO mandant (aName,aFenvitoVersion) VALUES ('Referenz','4.1.0')",
+			"INSERT INTO mandant (aName,aFenvitoVersion) VALUES ('Referenz','" + version + "')",
 			"CREATE TABLE kunden (KundeID INT NOT NULL AUTO_INCREMENT, name VARCHAR(80) NOT NULL DEFAULT '', PRIMARY KEY (KundeID)) ENGINE=InnoDB DEFAULT CHARSET=latin1",
 			"CREATE TABLE lager (LagerID INT NOT NULL AUTO_INCREMENT, KundeID INT NULL, menge DECIMAL(10,2) NOT NULL DEFAULT 0.00, ort VARCHAR(40) NOT NULL DEFAULT '', PRIMARY KEY (LagerID), KEY ix_ort (ort), CONSTRAINT fk_lager_kunde FOREIGN KEY (KundeID) REFERENCES kunden (KundeID) ON DELETE CASCADE) ENGINE=InnoDB DEFAULT CHARSET=latin1",
 			"CREATE TABLE artikel (ArtikelID INT NOT NULL AUTO_INCREMENT, aName VARCHAR(80) NOT NULL DEFAULT '', PRIMARY KEY (ArtikelID), UNIQUE KEY ux_name (aName), KEY ix_name (aName)) ENGINE=InnoDB DEFAULT CHARSET=latin1");
 	}
 
-	static DB_Connection Tenant(string name)
+	internal static DB_Connection Tenant(string name)
 	{
 		string[] more = new string[] {
 			"INSERT INTO mandant (aName,aFenvitoVersion) VALUES ('Mandant','4.0.0')",
@@ -116,32 +116,32 @@ public class UpdateLibraryTests
 	}
 
 	/// <summary>
-	/// Makes the update package 4.1.0 in the program folder from the reference, a tenant and the
+	/// Makes the update package of the version in the program folder from the reference, a tenant and the
 	/// update database, as the package maker drives Database_Pair.
 	/// </summary>
-	static Database_Pair MakePackage()
+	internal static Database_Pair MakePackage(string version)
 	{
 		string xbr = File.ReadAllText(ExportReport());
 		DB_Connection upd = Db.Fresh("upd_upd", "update",
-			"INSERT INTO updates (aVersion) VALUES ('4.1.0')",
+			"INSERT INTO updates (aVersion) VALUES ('" + version + "')",
 			"INSERT INTO scripts (UpdateID,Position,Statements) VALUES (1,0,'UPDATE bereiche SET aBez=''Wurzel'' WHERE BereicheID=0;')",
 			"INSERT INTO tabellen_zuo (UpdateID,aName,aName_Neu) VALUES (1,'kunde','kunden'),(1,'altlast','')",
 			"INSERT INTO felder_zuo (TabelleID,aName,aName_Neu) VALUES (1,'nam','name')");
 		upd.nonquery("INSERT INTO xbr (UpdateID,XML) VALUES (1,@p0)", new Parameter("p0", xbr));
-		foreach (string f in Directory.GetFiles(temp, "DBUpdate_4-1-0*"))
+		foreach (string f in Directory.GetFiles(temp, "DBUpdate_" + Database_Pair.FileVersion(version) + "_*"))
 			File.Delete(f);
-		Database_Pair dp = new Database_Pair(Reference(), Tenant("upd_alt"), upd, "4.1.0", false, false, true, false, false);
+		Database_Pair dp = new Database_Pair(Reference(version), Tenant("upd_alt"), upd, version, false, false, true, false, false);
 		int steps = 0;
 		dp.Progress += (s, e) => steps++;
 		Assert.Equal(0, Dialogs.Answer(() =>
 		{
-			dp.Scipts_n_Mapping_LoadStream(false, true, "4.1.0");
+			dp.Scipts_n_Mapping_LoadStream(false, true, version);
 			Assert.False(dp.tabula_rasa(true));
 			// The maker pairs the old field lager.alt with the new lager.ort, then compares again.
 			int lager = Array.FindIndex(dp.tab_pairs, tp => tp.A.Name == "lager");
 			dp.Add_FieldPair(lager, dp.tab_pairs[lager].N.sl_fielddef["ort"], dp.tab_pairs[lager].A.sl_fielddef["alt"]);
 			Assert.False(dp.tabula_rasa(false));
-			dp.SaveZ("4.1.0");
+			dp.SaveZ(version);
 		}, f => DialogResult.Cancel));
 		Assert.True(steps > 0);
 		return dp;
@@ -150,7 +150,7 @@ public class UpdateLibraryTests
 	[Fact]
 	public void Package_IsWrittenWithScriptAndMappings()
 	{
-		Database_Pair dp = MakePackage();
+		Database_Pair dp = MakePackage("4.1.0");
 		foreach (string kind in new string[] { "N", "TFM", "SCR", "XBR" })
 			Assert.True(File.Exists(temp + "DBUpdate_4-1-0_" + kind + ".bzx"), kind);
 		string script = File.ReadAllText(dp.UpdatePath + "_0.sql") + File.ReadAllText(dp.UpdatePath + "_1.sql");
@@ -181,7 +181,7 @@ public class UpdateLibraryTests
 	[Fact]
 	public void Autopilot_UpdatesTenantFromPackage()
 	{
-		MakePackage();
+		MakePackage("4.1.0");
 		DB_Connection tenant = Tenant("upd_t1");
 		Database_Pair dp = new Database_Pair(null, tenant, null, "4.1.0", true, true, false, false, false);
 		dp.Progress += (s, e) => { };
@@ -195,7 +195,7 @@ public class UpdateLibraryTests
 		}, f => DialogResult.Cancel));
 
 		tenant = Db.Root("upd_t1");
-		Assert.Equal(Structure(Reference()), Structure(tenant));
+		Assert.Equal(Structure(Reference("4.1.0")), Structure(tenant));
 		Assert.Equal("4.1.0", tenant.gettext("SELECT aFenvitoVersion FROM mandant"));
 		Assert.Equal("Huber|5.00|Halle", tenant.gettext("SELECT CONCAT_WS('|',k.name,l.menge,l.ort) FROM kunden k JOIN lager l ON l.KundeID=k.KundeID"));
 		Assert.Equal("4.1.0|DB-Update", tenant.gettext("SELECT CONCAT_WS('|',aVersion,aBemerkung) FROM dbwartung"));

@@ -9,7 +9,7 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using WindowsControlLibrary.SpecialControls;
 using WindowsControlLibrary.Mandanten;
-using WindowsControlLibrary.Benutzerverwaltung;
+using User = CallaTia.Benutzerverwaltung.User2;
 
 namespace Mandanten_Support
 {
@@ -107,8 +107,8 @@ namespace Mandanten_Support
 		{
 			long ass;
 
-			ass = MandantenListeForm.ConvertVersion(ver, true);
-			return MandantenListeForm.ConvertVersion(ass);
+			ass = MandantEntry.ConvertVers(ver);
+			return MandantEntry.ConvertVers(ass);
 		}
 
 		/// <summary>
