@@ -144,4 +144,142 @@ public class MandantenTests
 		}
 		Assert.Equal("neu", me.Password);
 	}
+
+	/// <summary>
+	/// Central table: Alpha (new to the list) and Beta (in the list with a wrong login).
+	/// </summary>
+	static void Central()
+	{
+		Db.Fresh("mt_a", "tenant", "INSERT INTO mandant (aFenvitoVersion) VALUES ('4.0.0')");
+		Db.Fresh("mt_b", "tenant", "INSERT INTO mandant (aFenvitoVersion) VALUES ('4.0.3')");
+		DB_Connection dbc = Db.Root("mandanten");
+		dbc.nonquery("DELETE FROM mandanten");
+		dbc.nonquery("INSERT INTO mandanten (aName,aDbName,aHostname_IP,Port,eInterface,aFenvitoVersion,aClientVersion) VALUES " +
+			"('Alpha','mt_a','127.0.0.1',3306,'MySQL_Direct','4.1.0','4.1.0'),('Beta','mt_b','127.0.0.1',0,'MySQL_Direct','4.1.0','4.1.0')");
+		ClearList();
+	}
+
+	[Fact]
+	public void Sync_TakesCentralEntriesAndAsksForMissingOnes()
+	{
+		Central();
+		Liste.Add(Entry("mt_b", "Beta", "nobody", "x"));
+		Liste.Add(Entry("mt_gone", "Weg", "root", ""));
+		Liste.Add(Entry("mt_back", "Zurück", "root", ""));
+		using (MandantenListeForm form = new MandantenListeForm())
+		{
+			form.Show();
+			int dialogs = Dialogs.Answer(() => form.btAbgleichen.PerformClick(), f =>
+			{
+				if (f is ConnectionErrorDialog)
+				{
+					// The login of Beta fails: another one is typed.
+					Box(f, t => t.PasswordChar == '\0').Text = "root";
+					Box(f, t => t.PasswordChar != '\0').Text = "";
+					return DialogResult.OK;
+				}
+				string label = ((MandantenListe.MandEntryQueryForm)f).label2.Text;
+				return label.StartsWith("'Weg'") ? DialogResult.Yes : DialogResult.Retry;
+			});
+			Assert.Equal(3, dialogs);
+			Assert.Equal(new string[] { "Alpha", "Beta", "Zurück" }, Column(form, 0));
+			Assert.Equal(new string[] { "4.0.00", "4.0.03", "0.0.00" }, Column(form, 4));
+			Assert.Equal("4.1.00.0", Column(form, 5)[0]);
+			Assert.True(form.btSpeichern.Enabled);
+		}
+		MandantEntry beta = (MandantEntry)Liste.GetList[0];
+		Assert.Equal("root", beta.Username);
+		// 'Zurück' was written back to the central table.
+		Assert.Equal("Alpha,Beta,Zurück", Db.Root("mandanten").gettext("SELECT GROUP_CONCAT(aName ORDER BY aName) FROM mandanten"));
+	}
+
+	[Fact]
+	public void Check_ReadsVersionsAndStepsTheWaitWindow()
+	{
+		Central();
+		Liste.Add(Entry("mt_a", "Alpha", "root", ""));
+		Liste.Add(Entry("mt_b", "Beta", "nobody", "x"));
+		using (MandantenListeForm form = new MandantenListeForm())
+		{
+			form.Show();
+			// The login of Beta fails and the dialog is cancelled.
+			Assert.Equal(1, Dialogs.Answer(() => form.btPruefen.PerformClick(), f => DialogResult.Cancel));
+			Assert.Equal(new string[] { "4.0.00", "0.0.00" }, Column(form, 4));
+		}
+		MandantEntry beta = (MandantEntry)Liste.GetList[1];
+		Assert.False(beta.bFound);
+
+		MandantEntry alpha = Entry("mt_a", "Alpha", "root", "");
+		using (WarteWin wwin = new WarteWin())
+		{
+			Assert.False(Liste.CheckIt(ref alpha, wwin));
+			Assert.Equal(1, wwin.progressBar1.Value);
+			// Found once, an entry keeps its version and is not probed again.
+			Assert.False(Liste.CheckIt(ref alpha, wwin));
+			Assert.Equal(1, wwin.progressBar1.Value);
+		}
+		Assert.Equal("4.0.00", alpha.ZpVers_Mand);
+	}
+
+	[Fact]
+	public void Update_BringsCheckedTenantToCentralVersion()
+	{
+		UpdateLibraryTests.MakePackage("4.1.00");
+		UpdateLibraryTests.Tenant("mt_upd");
+		ClearList();
+		MandantEntry me = Entry("mt_upd", "Update", "root", "");
+		me.ZpVers_Hive = "4.1.00";
+		me.ZpVers_Mand = "4.0.0";
+		me.bChecked = true;
+		Liste.Add(me);
+		MandantEntry other = Entry("mt_upd", "Nicht markiert", "root", "");
+		other.Port = 0;
+		Assert.Equal(0, Liste.Find(other));
+		using (MandantenListeForm form = new MandantenListeForm())
+		{
+			form.Show();
+			Assert.Equal(0, Dialogs.Answer(() => form.btAktualisieren.PerformClick(), f => DialogResult.Cancel));
+			Assert.Equal("4.1.00", Column(form, 4)[0]);
+		}
+		Assert.Equal("4.1.00", Db.Root("mt_upd").gettext("SELECT aFenvitoVersion FROM mandant"));
+		Assert.Equal("1", Db.Root("mt_upd").gettext("SELECT COUNT(*) FROM kunden"));
+	}
+
+	[Fact]
+	public void Rules_FindEqualAndVersions()
+	{
+		ClearList();
+		MandantEntry a = Entry("mt_a", "Alpha", "root", "");
+		a.Port = 0;
+		Assert.True(Liste.Add(a));
+		// Port 0 is 3306; names compare without case.
+		Assert.Equal(0, Liste.Find("MT_A", "127.0.0.1", 3306, "mysql_direct"));
+		Assert.Equal(-1, Liste.Find("mt_a", "127.0.0.1", 3307, "MySQL_Direct"));
+		Liste.bChanged = false;
+		MandantEntry same = Entry("mt_a", "ALPHA", "root", "");
+		Assert.False(same.E_Qual(a));
+		Assert.False(Liste.Add(same));
+		Assert.False(Liste.bChanged);
+		same = Entry("mt_a", "Alpha", "root", "neu");
+		Assert.True(same.E_Qual(a));
+		Assert.False(Liste.Add(same));
+		Assert.True(Liste.bChanged);
+
+		Assert.Equal(5012003007L, MandantEntry.ConvertVers("5.12.3.7"));
+		Assert.Equal("5.12.03.7", MandantEntry.ConvertVers(5012003007L));
+		Assert.Equal("5.12.03", MandantEntry.ConvertVers3(5012003007L));
+		Assert.Equal("5-12-03", MandantEntry.ConvertVersStr("5.12.3"));
+		same.ZpVers_Hive = "5.12.3";
+		Liste.Add(same);
+		Assert.Equal("5.12.03.0", same.ZpVers_Hive);
+
+		// The list sorts the port column as a number.
+		ListViewItemComparer c = new ListViewItemComparer(2);
+		ListViewItem p9 = new ListViewItem(new string[] { "", "", "9" });
+		ListViewItem p10 = new ListViewItem(new string[] { "", "", "10" });
+		Assert.True(c.Compare(p9, p10) < 0);
+		c.Desc = true;
+		Assert.True(c.Compare(p9, p10) > 0);
+		Assert.True(new ListViewItemComparer(1).Compare(p9, p10) == 0);
+	}
 }

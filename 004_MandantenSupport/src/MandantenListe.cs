@@ -392,6 +392,7 @@ namespace Mandanten_Support
 						try
 						{
 							conn = new DB_Connection(iface, dbname, hostname, running_port, username, password);
+							x.Username = username;
 							x.Password = password;
 							x.bFound = true;
 							break;
