@@ -108,7 +108,14 @@ namespace WindowsControlLibrary.Mandanten
 					while (i < script.Length && script[i] != '\n')
 						i++;
 				}
-				else if (At(script, i, "/*") && !At(script, i, "/*!"))
+				else if (At(script, i, "/*!"))
+				{
+					int end = script.IndexOf("*/", i + 3);
+					end = end < 0 ? script.Length : end + 2;
+					sb.Append(script, i, end - i);
+					i = end;
+				}
+				else if (At(script, i, "/*"))
 				{
 					int end = script.IndexOf("*/", i + 2);
 					i = end < 0 ? script.Length : end + 2;
@@ -123,14 +130,6 @@ namespace WindowsControlLibrary.Mandanten
 				}
 				else
 				{
-					if (At(script, i, "/*!"))
-					{
-						int end = script.IndexOf("*/", i + 3);
-						end = end < 0 ? script.Length : end + 2;
-						sb.Append(script, i, end - i);
-						i = end;
-						continue;
-					}
 					sb.Append(c);
 					i++;
 				}
