@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Text;
 using System.Windows.Forms;
 using DatabaseLibrary;
 using Fenvito.Berichtsgenerator;
@@ -124,7 +125,7 @@ public class UpdateLibraryTests
 		string xbr = File.ReadAllText(ExportReport());
 		DB_Connection upd = Db.Fresh("upd_upd", "update",
 			"INSERT INTO updates (aVersion) VALUES ('" + version + "')",
-			"INSERT INTO scripts (UpdateID,Position,Statements) VALUES (1,0,'UPDATE bereiche SET aBez=''Wurzel'' WHERE BereicheID=0;')",
+			"INSERT INTO scripts (UpdateID,Position,Statements) VALUES (1,0,'UPDATE bereiche SET aBez=''Übersicht Größe'' WHERE BereicheID=0;')",
 			"INSERT INTO tabellen_zuo (UpdateID,aName,aName_Neu) VALUES (1,'kunde','kunden'),(1,'altlast','')",
 			"INSERT INTO felder_zuo (TabelleID,aName,aName_Neu) VALUES (1,'nam','name')");
 		upd.nonquery("INSERT INTO xbr (UpdateID,XML) VALUES (1,@p0)", new Parameter("p0", xbr));
@@ -153,7 +154,8 @@ public class UpdateLibraryTests
 		Database_Pair dp = MakePackage("4.1.0");
 		foreach (string kind in new string[] { "N", "TFM", "SCR", "XBR" })
 			Assert.True(File.Exists(temp + "DBUpdate_4-1-0_" + kind + ".bzx"), kind);
-		string script = File.ReadAllText(dp.UpdatePath + "_0.sql") + File.ReadAllText(dp.UpdatePath + "_1.sql");
+		Encoding cp1252 = Encoding.GetEncoding(1252);
+		string script = File.ReadAllText(dp.UpdatePath + "_0.sql", cp1252) + File.ReadAllText(dp.UpdatePath + "_1.sql", cp1252);
 		Assert.Contains("RENAME TABLE `kunde` TO `kunden`;", script);
 		Assert.Contains("CHANGE COLUMN `nam` `name` varchar(80)", script);
 		Assert.Contains("MODIFY COLUMN `menge` decimal(10,2)", script);
@@ -162,7 +164,7 @@ public class UpdateLibraryTests
 		Assert.Contains("DROP KEY `ix_alt`", script);
 		Assert.Contains("CREATE TABLE `artikel`", script);
 		Assert.Contains("ADD CONSTRAINT  `fk_lager_kunde` FOREIGN KEY (`KundeID`) REFERENCES `kunden` (`KundeID`) ON DELETE CASCADE", script);
-		Assert.Contains("UPDATE bereiche SET aBez='Wurzel'", script);
+		Assert.Contains("UPDATE bereiche SET aBez='Übersicht Größe'", script);
 		Assert.Contains("$DLL_4$;", script);
 		Assert.EndsWith("UPDATE mandant SET aFenvitoVersion='4.1.0';", script.Trim());
 
@@ -200,7 +202,7 @@ public class UpdateLibraryTests
 		Assert.Equal("Huber|5.00|Halle", tenant.gettext("SELECT CONCAT_WS('|',k.name,l.menge,l.ort) FROM kunden k JOIN lager l ON l.KundeID=k.KundeID"));
 		Assert.Equal("4.1.0|DB-Update", tenant.gettext("SELECT CONCAT_WS('|',aVersion,aBemerkung) FROM dbwartung"));
 		// The stored script of position 0 and the support stage 4 (Bereiche) ran.
-		Assert.Equal("0:Wurzel,1:Unternehmen", tenant.gettext("SELECT GROUP_CONCAT(CONCAT(BereicheID,':',aBez) ORDER BY BereicheID) FROM bereiche"));
+		Assert.Equal("0:Übersicht Größe,1:Unternehmen", tenant.gettext("SELECT GROUP_CONCAT(CONCAT(BereicheID,':',aBez) ORDER BY BereicheID) FROM bereiche"));
 		AssertReportImported(tenant);
 
 		// Now equal: nothing to do.

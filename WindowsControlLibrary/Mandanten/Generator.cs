@@ -25,6 +25,9 @@ namespace WindowsControlLibrary.Mandanten
 	public class Generator
 	{
 		private static readonly Regex dllMarker = new Regex(@"^\$DLL_(\d+)\$$");
+		// The file is read as code page 1252 and sent as the connection's own character set,
+		// so the script's SET NAMES must not reach the connection.
+		private static readonly Regex setNames = new Regex(@"^/\*!\d*\s*SET\s+NAMES\b", RegexOptions.IgnoreCase);
 
 		protected DB_Connection dbc;
 		public int max_lines = 0;
@@ -61,6 +64,8 @@ namespace WindowsControlLibrary.Mandanten
 							Parsing(this, new ParserEventArgs(Convert.ToInt32(m.Groups[1].Value)));
 						continue;
 					}
+					if (setNames.IsMatch(statement))
+						continue;
 					try
 					{
 						dbc.EnableExceptions();
