@@ -20,6 +20,8 @@ namespace WindowsControlLibrary.SpecialControls
 			progressBar1 = new ProgressBar();
 			progressBar1.Bounds = new Rectangle(12, 36, 296, 20);
 			progressBar1.Step = 1;
+			// The caller adds one to the maximum for each step to come.
+			progressBar1.Maximum = 0;
 			Controls.Add(label1);
 			Controls.Add(progressBar1);
 			ClientSize = new Size(320, 68);
