@@ -159,10 +159,23 @@ public class MandantenTests
 		ClearList();
 	}
 
+	/// <summary>
+	/// Answers the connection dialog with the login root and no password.
+	/// </summary>
+	static DialogResult RootLogin(Form f)
+	{
+		Box(f, t => t.PasswordChar == '\0').Text = "root";
+		Box(f, t => t.PasswordChar != '\0').Text = "";
+		return DialogResult.OK;
+	}
+
 	[Fact]
 	public void Sync_TakesCentralEntriesAndAsksForMissingOnes()
 	{
 		Central();
+		// An inactive entry with another login comes before the new Alpha, which still starts as root.
+		Db.Root("mandanten").nonquery("INSERT INTO mandanten (aName,aDbName,aHostname_IP,Port,eInterface) VALUES ('Aal','mt_aal','127.0.0.1',3306,'MySQL_Direct')");
+		Liste.Add(new MandantEntry("mt_aal", "127.0.0.1", 3306, "MySQL_Direct", "Aal", "nobody", "x", false, false));
 		Liste.Add(Entry("mt_b", "Beta", "nobody", "x"));
 		Liste.Add(Entry("mt_gone", "Weg", "root", ""));
 		Liste.Add(Entry("mt_back", "Zurück", "root", ""));
@@ -171,26 +184,30 @@ public class MandantenTests
 			form.Show();
 			int dialogs = Dialogs.Answer(() => form.btAbgleichen.PerformClick(), f =>
 			{
+				// The login of Beta fails: another one is typed.
 				if (f is ConnectionErrorDialog)
-				{
-					// The login of Beta fails: another one is typed.
-					Box(f, t => t.PasswordChar == '\0').Text = "root";
-					Box(f, t => t.PasswordChar != '\0').Text = "";
-					return DialogResult.OK;
-				}
+					return RootLogin(f);
 				string label = ((MandantenListe.MandEntryQueryForm)f).label2.Text;
 				return label.StartsWith("'Weg'") ? DialogResult.Yes : DialogResult.Retry;
 			});
 			Assert.Equal(3, dialogs);
-			Assert.Equal(new string[] { "Alpha", "Beta", "Zurück" }, Column(form, 0));
-			Assert.Equal(new string[] { "4.0.00", "4.0.03", "0.0.00" }, Column(form, 4));
-			Assert.Equal("4.1.00.0", Column(form, 5)[0]);
+			Assert.Equal(new string[] { "Aal", "Alpha", "Beta", "Zurück" }, Column(form, 0));
+			Assert.Equal(new string[] { "0.0.00", "4.0.00", "4.0.03", "0.0.00" }, Column(form, 4));
+			Assert.Equal("4.1.00.0", Column(form, 5)[1]);
 			Assert.True(form.btSpeichern.Enabled);
+			Assert.Equal("root", ((MandantEntry)form.listView1.Items[1].Tag).Username);
+
+			// Saved with a wrong login again, the login typed in the sync's dialog is the one change to save.
+			MandantEntry beta = (MandantEntry)form.listView1.Items[2].Tag;
+			beta.Username = "nobody";
+			Liste.bChanged = false;
+			// 'Zurück', now central, has no database: its dialog is cancelled.
+			Assert.Equal(2, Dialogs.Answer(() => form.btAbgleichen.PerformClick(), f => Box(f, t => t.Text == "nobody") != null ? RootLogin(f) : DialogResult.Cancel));
+			Assert.True(form.btSpeichern.Enabled);
+			Assert.Equal("root", beta.Username);
 		}
-		MandantEntry beta = (MandantEntry)Liste.GetList[0];
-		Assert.Equal("root", beta.Username);
 		// 'Zurück' was written back to the central table.
-		Assert.Equal("Alpha,Beta,Zurück", Db.Root("mandanten").gettext("SELECT GROUP_CONCAT(aName ORDER BY aName) FROM mandanten"));
+		Assert.Equal("Aal,Alpha,Beta,Zurück", Db.Root("mandanten").gettext("SELECT GROUP_CONCAT(aName ORDER BY aName) FROM mandanten"));
 	}
 
 	[Fact]
@@ -199,19 +216,26 @@ public class MandantenTests
 		Central();
 		Liste.Add(Entry("mt_a", "Alpha", "root", ""));
 		Liste.Add(Entry("mt_b", "Beta", "nobody", "x"));
+		Liste.bChanged = false;
 		using (MandantenListeForm form = new MandantenListeForm())
 		{
 			form.Show();
 			// The login of Beta fails and the dialog is cancelled.
 			Assert.Equal(1, Dialogs.Answer(() => form.btPruefen.PerformClick(), f => DialogResult.Cancel));
 			Assert.Equal(new string[] { "4.0.00", "0.0.00" }, Column(form, 4));
+			Assert.False(((MandantEntry)Liste.GetList[1]).bFound);
+			Assert.False(form.btSpeichern.Enabled);
+			// The right login typed in the check is a change to save, and the sync keeps it so.
+			Assert.Equal(1, Dialogs.Answer(() => form.btPruefen.PerformClick(), f => RootLogin(f)));
+			Assert.Equal("4.0.03", Column(form, 4)[1]);
+			Assert.Equal(0, Dialogs.Answer(() => form.btAbgleichen.PerformClick(), f => DialogResult.Cancel));
+			Assert.True(form.btSpeichern.Enabled);
 		}
-		MandantEntry beta = (MandantEntry)Liste.GetList[1];
-		Assert.False(beta.bFound);
 
 		MandantEntry alpha = Entry("mt_a", "Alpha", "root", "");
 		using (WarteWin wwin = new WarteWin())
 		{
+			wwin.progressBar1.Maximum = 2;
 			Assert.False(Liste.CheckIt(ref alpha, wwin));
 			Assert.Equal(1, wwin.progressBar1.Value);
 			// Found once, an entry keeps its version and is not probed again.

@@ -354,6 +354,7 @@ namespace Mandanten_Support
 				// A new entry starts as active with login root and no password.
 				if (pos < 0)
 				{
+					username = "root";
 					password = "";
 					x = new Mandanten_Support.MandantEntry(dbname, hostname, running_port, iface, mnd, "root", password);
 					x.ZpVers_Hive = zdt.GetString("aFenvitoVersion");
@@ -392,6 +393,7 @@ namespace Mandanten_Support
 						try
 						{
 							conn = new DB_Connection(iface, dbname, hostname, running_port, username, password);
+							bChanged |= x.Username != username || x.Password != password;
 							x.Username = username;
 							x.Password = password;
 							x.bFound = true;
@@ -544,6 +546,7 @@ namespace Mandanten_Support
 				{
 					if (CheckIt(ref me, WWin))
 					{
+						bChanged = true;
 						if (MandantenListeForm.mlf != null)
 						{
 							MandantenListeForm.mlf.EnableSaveButton(true);
