@@ -623,6 +623,8 @@ namespace Mandanten_Support
 					}
 					else
 					{
+						if (conn != null)
+							conn.Close();
 						version = "";
 					}
 					// The progress bar steps only for entries that were actually probed.
