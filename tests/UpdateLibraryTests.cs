@@ -141,6 +141,10 @@ public class UpdateLibraryTests
 			// The maker pairs the old field lager.alt with the new lager.ort, then compares again.
 			int lager = Array.FindIndex(dp.tab_pairs, tp => tp.A.Name == "lager");
 			dp.Add_FieldPair(lager, dp.tab_pairs[lager].N.sl_fielddef["ort"], dp.tab_pairs[lager].A.sl_fielddef["alt"]);
+			// A pair dropped again leaves no field map behind; then the maker pairs it once more.
+			dp.Drop_FieldPair(lager, dp.tab_pairs[lager].A.sl_fielddef["alt"]);
+			Assert.False(dp.Tab_Field_Map.ContainsKey("lager"));
+			dp.Add_FieldPair(lager, dp.tab_pairs[lager].N.sl_fielddef["ort"], dp.tab_pairs[lager].A.sl_fielddef["alt"]);
 			Assert.False(dp.tabula_rasa(false));
 			dp.SaveZ(version);
 		}, f => DialogResult.Cancel));
@@ -178,6 +182,16 @@ public class UpdateLibraryTests
 		Assert.Contains("artikel:  ix_name  ->  aName.", dp.aldup);
 		dp.ExportForeignKeys(temp + "fk.txt");
 		Assert.Equal(new string[] { "kunden (KundeID):", "\t\tlager  KundeID", "" }, File.ReadAllLines(temp + "fk.txt"));
+
+		// The maker drops kunde's field pair and pairs kunde with artikel: the stored rename follows, the field mapping goes.
+		int kunde = Array.FindIndex(dp.tab_pairs, tp => tp.A.Name == "kunde");
+		TableDef kundeA = dp.tab_pairs[kunde].A;
+		dp.Drop_FieldPair(kunde, kundeA.sl_fielddef["nam"]);
+		dp.Drop_TablePair(kunde);
+		dp.Add_TablePair(dp.dbDefN.sl_tblDef["artikel"], kundeA);
+		Assert.Equal(0, Dialogs.Answer(() => dp.SaveZ("4.1.0"), f => DialogResult.Cancel));
+		Assert.Equal("kunde>artikel,lager>", upd.gettext("SELECT GROUP_CONCAT(CONCAT(aName,'>',aName_Neu) ORDER BY aName) FROM tabellen_zuo"));
+		Assert.Equal("alt>ort", upd.gettext("SELECT GROUP_CONCAT(CONCAT(aName,'>',aName_Neu) ORDER BY aName) FROM felder_zuo"));
 	}
 
 	[Fact]
@@ -220,10 +234,11 @@ public class UpdateLibraryTests
 	public void Definitions_ParseAndScriptsRunOnMariaDB()
 	{
 		DB_Connection dbc = Db.Fresh("upd_defs", "tenant",
-			"CREATE TABLE k (KundeID INT NOT NULL AUTO_INCREMENT, nam VARCHAR(50) DEFAULT NULL, PRIMARY KEY (KundeID)) ENGINE=InnoDB DEFAULT CHARSET=latin1",
+			"CREATE TABLE k (KundeID INT NOT NULL AUTO_INCREMENT, nam VARCHAR(50) DEFAULT NULL, PRIMARY KEY (KundeID), KEY ix_nam (nam(10)), KEY ix_both (KundeID, nam) COMMENT 'beide') ENGINE=InnoDB DEFAULT CHARSET=latin1",
 			"CREATE VIEW v AS SELECT nam FROM k WHERE KundeID > 1 WITH CASCADED CHECK OPTION",
 			"CREATE PROCEDURE p(OUT x INT) COMMENT 'Anzahl; Kunden' BEGIN SELECT COUNT(*) INTO x FROM k; END",
-			"CREATE FUNCTION f(s CHAR(20)) RETURNS CHAR(50) DETERMINISTIC BEGIN RETURN CONCAT('Hallo, ', s); END");
+			"CREATE FUNCTION f(s CHAR(20)) RETURNS CHAR(50) DETERMINISTIC BEGIN RETURN CONCAT('Hallo, ', s); END",
+			"CREATE FUNCTION g(x INT) RETURNS INT DETERMINISTIC RETURN x + 1");
 		ViewDef v = new ViewDef(dbc, "v");
 		ProcedureDef p = new ProcedureDef(dbc, "p");
 		FunctionDef f = new FunctionDef(dbc, "f");
@@ -246,6 +261,14 @@ public class UpdateLibraryTests
 		dbc.EnableExceptions();
 		dbc.nonquery(v.Alter_Script());
 		Assert.Equal("Hallo, Welt", dbc.gettext("SELECT f('Welt')"));
+		// A body of a single RETURN, and a plain WITH CHECK OPTION.
+		FunctionDef g = new FunctionDef(dbc, "g");
+		dbc.nonquery(g.Drop_Script());
+		dbc.EnableExceptions();
+		dbc.nonquery(g.Create_Script());
+		Assert.Equal("2", dbc.gettext("SELECT g(1)"));
+		dbc.EnableExceptions();
+		dbc.nonquery(new ViewDef("CREATE ALGORITHM=UNDEFINED VIEW `w` AS SELECT nam FROM k WITH CHECK OPTION").Create_Script());
 		Assert.Equal(v.definition, new ViewDef(dbc, "v").definition);
 		Assert.Equal(p.definition, new ProcedureDef(dbc, "p").definition);
 
@@ -258,6 +281,7 @@ public class UpdateLibraryTests
 		dbc.EnableExceptions();
 		dbc.nonquery(t.Create_Script());
 		Assert.Equal(t.Create_Script(), new TableDef(dbc, "k").Create_Script());
+		Assert.Equal("latin1", new TableDef(t.Create_Script()).Charset);
 
 		// Unknown tokens are rejected.
 		Assert.Throws<Exception>(() => new FunctionDef("CREATE FUNCTION `g`() SOMETHING INT BEGIN RETURN 1; END"));

@@ -161,7 +161,7 @@ namespace UpdateLibrary
             // This packs the first three version parts into one number. For example, "2.5.1" gives
             // 2*1000000000 + 5*1000000 + 1*1000 = 2005001000. Version must have at least three
             // dot-separated numeric parts, or the indexing and conversion throw.
-            long _myFenvito = (Convert.ToInt32(_vers[0]) * 1000000000) + (Convert.ToInt32(_vers[1]) * 1000000) + (Convert.ToInt32(_vers[2]) * 1000);
+            long _myFenvito = (Convert.ToInt32(_vers[0]) * 1000000000L) + (Convert.ToInt32(_vers[1]) * 1000000) + (Convert.ToInt32(_vers[2]) * 1000);
             support = new Support(_myFenvito);
             for (int i = 1; i < 6; i++)
             {
@@ -523,7 +523,7 @@ namespace UpdateLibrary
                             foreach (string s in cd.ForKeyColumns)
                             {
                                 if (fk == "(")
-                                    fk = s;
+                                    fk = fk + s;
                                 else
                                     fk = fk + ',' + s;
                             }
@@ -534,7 +534,7 @@ namespace UpdateLibrary
                     else
                     {
                         List<string> curFks = new List<string>(5);
-                        curFks.Add(cd.ForKeyColumns[0]);
+                        curFks.Add(cd.ForKeyColumns.Length == 1 ? cd.ForKeyColumns[0] : "(" + string.Join(",", cd.ForKeyColumns) + ')');
                         SortedList<string, List<string>> tableFKs = new SortedList<string, List<string>>(16, new StringIComparer<string>());
                         tableFKs.Add(td.Name, curFks);
                         fks.Add(refKey, tableFKs);
@@ -602,8 +602,8 @@ namespace UpdateLibrary
                         string n = tab.A.Name;
                         int idx = Table_Mapping.IndexOfKey(n);
                         // A table keeps its mapping row while it has a rename or any field
-                        // mapping. Otherwise its field mappings are deleted, and so is the row if
-                        // it has no rename.
+                        // mapping. Field mappings it no longer has are deleted, and so is the row
+                        // if it has no rename either.
                         if (idx > -1 || tab.A.Field_Mapping.Count > 0)
                         {
                             if (!zdtTab.LocateEx("aName", n))
@@ -617,8 +617,8 @@ namespace UpdateLibrary
                             {
                                 if (zdtTab.GetString(pos_name) != n)
                                     zdtTab[pos_name] = n;
-                                if (tab.A.Field_Mapping.Count != 0 && idx > -1 && zdtTab.GetString(pos_name1) != Table_Mapping[n].ToString())
-                                    zdtTab[pos_name1] = Table_Mapping[n];
+                                if (zdtTab.GetString(pos_name1) != (idx == -1 ? "" : Table_Mapping[n]))
+                                    zdtTab[pos_name1] = idx == -1 ? "" : Table_Mapping[n];
                             }
                             zdtTab["Exists"] = 1;
 
@@ -664,6 +664,8 @@ namespace UpdateLibrary
                                 if (zdtField.IsTableModified())
                                     zdtField.Update();
                             }
+                            else if (!zdtTab.IsNew())
+                                dbc.nonquery("DELETE FROM felder_zuo WHERE TabelleID=@p0", new Parameter("p0", zdtTab.GetInt32(0)));
                         }
                         else if (zdtTab.LocateEx("aName", n))
                         {
@@ -774,7 +776,10 @@ namespace UpdateLibrary
             // treated as missing. Cancel aborts.
             if (version.Length < 5)
                 if (MessageBox.Show("Keine alte Version gefunden (" + version + ")", "Versionsfehler", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) == DialogResult.Cancel)
+                {
+                    DatabaseDef.Progress2 -= new EventHandler(Database_Pair_Progress2);
                     throw new ApplicationException("Versionsfehler");
+                }
             string fn = stream_path + "DBUpdate_" + FileVersion(version);
             dbDefA = new DatabaseDef();
             if (bLoadStream)
@@ -1895,7 +1900,8 @@ namespace UpdateLibrary
         public void Drop_FieldPair(int tp_idx, int fp_idx)
         {
             Table_Pair tp = tab_pairs[tp_idx];
-            tp.A.Field_Mapping.Remove(tp.FP[fp_idx].A.Name);
+            string fdA_Name = tp.FP[fp_idx].A.Name;
+            tp.A.Field_Mapping.Remove(fdA_Name);
             tp.FP[fp_idx].N.Old_Name = "";
             tp.FP[fp_idx].N.Tag = Toolz.IsCustom(tp.FP[fp_idx].N.Name) ? StatusTag.Custom_Drop : StatusTag.Add;
             tp.FP[fp_idx].A.Tag = Toolz.IsCustom(tp.FP[fp_idx].A.Name) ? StatusTag.Custom_Drop : StatusTag.Drop;
@@ -1911,6 +1917,7 @@ namespace UpdateLibrary
             if (Tab_Field_Map.ContainsKey(tp.A.Name))
             {
                 SortedList<string, string> fold_sl = Tab_Field_Map[tp.A.Name];
+                fold_sl.Remove(fdA_Name);
                 // Removes a table's field map once it is empty.
                 if (fold_sl.Count == 0)
                     Tab_Field_Map.Remove(tp.A.Name);
@@ -2333,7 +2340,7 @@ namespace UpdateLibrary
                 cdef = 0 == string.CompareOrdinal(cd1, cd2);
             else
                 cdef = fdN.Default == fdA.Default
-                    || (fdN.Default.Trim('\'') == fdA.Default.Trim('\''))
+                    || ((fdN.Default ?? "").Trim('\'') == (fdA.Default ?? "").Trim('\''))
                     || (fdN.Default == "NULL" && fdA.Default == "") || (fdA.Default == "NULL" && fdN.Default == "");
             // Fields are equal only when type, default, flags, charset and collation all match.
             // Charset and collation are compared case-insensitively.

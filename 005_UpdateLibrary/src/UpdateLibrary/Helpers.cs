@@ -179,9 +179,9 @@ namespace UpdateLibrary
             if (tB != null && tB.Length > 22)
             {
                 int Offset = 0;
-                // A GetString call with 14 bytes from index 23 needs at least 37 bytes, so inputs
-                // of 23 to 36 bytes throw here.
-                string TestString = System.Text.Encoding.Default.GetString(tB, 23, 14);
+                // A GetString call with 14 bytes from index 23 needs at least 37 bytes; shorter
+                // inputs are copied unchanged.
+                string TestString = tB.Length < 37 ? "" : System.Text.Encoding.Default.GetString(tB, 23, 14);
                 if (TestString == "UpdateLibrary,")
                 {
                     // Updates2 content detected
@@ -216,10 +216,8 @@ namespace UpdateLibrary
             if (tB != null && tB.Length > 22)
             {
                 int Offset = 0;
-                string TestString = System.Text.Encoding.Default.GetString(tB, 23, 14);
-                // The marker here is 18 chars but only 14 bytes are decoded, so this comparison
-                // never matches and the buffer is always copied unchanged.
-                if (TestString == "__UpdateLibrary__,")
+                string TestString = tB.Length < 37 ? "" : System.Text.Encoding.Default.GetString(tB, 23, 14);
+                if (TestString == "UpdateLibrary,")
                 {
                     // Updates2 content detected
                     Offset = tB[22] + 22 + 1;   // + len_marker + len_version + version 

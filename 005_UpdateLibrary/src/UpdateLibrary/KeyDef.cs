@@ -101,13 +101,16 @@ namespace UpdateLibrary
             else
                 Name =  "";
 
-            p = s.IndexOf(')');
-            if (p == -1)
+            // The column list ends at the bracket that closes the first one; options after it
+            // are dropped.
+            int depth = 0;
+            for (p = 0; p < s.Length; p++)
+                if (s[p] == '(') depth++;
+                else if (s[p] == ')' && --depth == 0) break;
+            if (p == s.Length)
                 throw new Exception("KEY error #2.");
 
-            // Strips all outer parentheses, so column lengths like "(10)" lose their closing
-            // bracket.
-            s = s.Trim('(', ')');
+            s = s.Substring(1, p - 1);
 
             // Spalten extrahieren
             string[] Cols = new string[64];
@@ -123,7 +126,8 @@ namespace UpdateLibrary
                 else
                     buf = s;
 
-                Cols[i] = Toolz.Cleaner(buf);
+                // A column length such as "(10)" is not part of the name.
+                Cols[i] = Toolz.Cleaner(buf.Split('(')[0].Trim());
                 i++;
 
             } while (p > -1);

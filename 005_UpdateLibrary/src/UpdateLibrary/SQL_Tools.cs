@@ -211,6 +211,7 @@ namespace UpdateLibrary
 							}
 							break;
 						case "BEGIN":
+						case "RETURN":
 						case "SELECT":
 						case "UPDATE":
 						case "DELETE":

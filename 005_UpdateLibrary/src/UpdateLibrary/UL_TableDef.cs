@@ -130,8 +130,9 @@ namespace UpdateLibrary
 						// and "WITH CHECK OPTION" puts it third. The tokens after AS up to WITH
 						// form the definition.
 						int anz=string.Compare(a[a.Length - 3], "WITH", true)==0? 3: string.Compare(a[a.Length - 4], "WITH", true)==0?4:0;
+						// A plain WITH CHECK OPTION means CASCADED.
 						if(anz!=0)
-							check_option = a[a.Length - anz+1].ToUpper();
+							check_option = anz == 3 ? "CASCADED" : a[a.Length - anz+1].ToUpper();
 						for(int n = i; n < a.Length-anz; n++)
 							if (n == i)
 								definition = a[n];
@@ -319,7 +320,7 @@ namespace UpdateLibrary
 			//nacheinander wird Zeilenweise eine Member Implementation mit dedizierten TYP, Name, Size,... ID erzeugt
 			KeyDef[] keyd = new KeyDef[256];
 			IndexDef[] indd = new IndexDef[0];
-			FieldDef[] fiel = new FieldDef[256];
+			FieldDef[] fiel = new FieldDef[4096];
 			ConstraintDef[] cond = new ConstraintDef[256];
 			int KeyDefCount = 0;
 			int FieldDefCount = 0;
@@ -432,6 +433,7 @@ namespace UpdateLibrary
 				else if (help.StartsWith("CHARACTER"))
 				{
 					pos ++;
+					help = arr[pos].ToUpper();
 					Charset = arr[pos].Remove(0, help.IndexOf('=') + 1).Trim();
 					if (arr.Length - 1 > pos)
 						pos++;
