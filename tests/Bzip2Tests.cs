@@ -26,9 +26,17 @@ public class Bzip2Tests
 		{
 			Assert.True(bz.CanWrite);
 			bz.Write(sample, 0, sample.Length);
+			// Closed here and again at the end of the block.
+			bz.Close();
 		}
 		Run("bunzip2", "-f " + fn);
 		Assert.Equal(sample, File.ReadAllBytes(fn.Substring(0, fn.Length - 4)));
+
+		// A full disk is reported.
+		byte[] noise = new byte[1 << 20];
+		new Random(1).NextBytes(noise);
+		using (BzipStream bz = BzipStream.OpenWrite("/dev/full"))
+			Assert.Throws<IOException>(() => bz.Write(noise, 0, noise.Length));
 	}
 
 	[Fact]

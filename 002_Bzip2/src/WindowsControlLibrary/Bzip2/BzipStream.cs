@@ -38,8 +38,12 @@ namespace WindowsControlLibrary.Bzip2
             // the copy back uses the count the library returns, not the requested length.
             IntPtr ip = Marshal.AllocHGlobal(length);
             res = Module.BZ2_bzread(file, ip.ToPointer(), length);
-            // A negative result from BZ2_bzread would make this copy throw before the memory is
-            // freed.
+            // A negative result from BZ2_bzread is an error of the file.
+            if (res < 0)
+            {
+                Marshal.FreeHGlobal(ip);
+                throw new System.IO.IOException("BZ2_bzread");
+            }
             Marshal.Copy(ip, buffer, start, res);
             Marshal.FreeHGlobal(ip);
             return res;
@@ -49,9 +53,10 @@ namespace WindowsControlLibrary.Bzip2
         {
             IntPtr ip = Marshal.AllocHGlobal(length);
             Marshal.Copy(buffer, start, ip, length);
-            // The return value is ignored, so a failed write is not reported to the caller.
-            Module.BZ2_bzwrite(file, ip.ToPointer(), length);
+            int res = Module.BZ2_bzwrite(file, ip.ToPointer(), length);
             Marshal.FreeHGlobal(ip);
+            if (res < 0)
+                throw new System.IO.IOException("BZ2_bzwrite");
         }
 
 
@@ -69,8 +74,10 @@ namespace WindowsControlLibrary.Bzip2
 
         public unsafe override void Close()
         {
-            // The handle is not cleared here, so a second Close passes it to the library again.
-            Module.BZ2_bzclose(file);
+            // The handle is cleared, so a second Close does not pass it to the library again.
+            if (file != null)
+                Module.BZ2_bzclose(file);
+            file = null;
         }
 
         public unsafe override void Flush()
