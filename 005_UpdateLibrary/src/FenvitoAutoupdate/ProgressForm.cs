@@ -315,6 +315,7 @@ namespace FenvitoAutoupdate
             progBar_CurStat.Minimum = 0;
             progBar_CurStat.Maximum = 100;
             progBar_CurStat.RightToLeft = RightToLeft.No;
+            progBar_CurStat.Step = Math.Abs(progBar_CurStat.Step);
 
             // Anzeigete auf 0
             step_val = 0;

@@ -212,6 +212,7 @@ namespace Fenvito.Berichtsgenerator
                 ds2.Tables.Clear();
             }
             DataTable dtHeader2 = ds2.Tables.Add("Header");
+            int version;
             try
             {
                 if (XMLString != null)
@@ -222,6 +223,8 @@ namespace Fenvito.Berichtsgenerator
                 {
                     dtHeader2.ReadXml(openFileDlg.FileName);
                 }
+                // Throws when the file has no Header row or no numeric FormatVersion.
+                version = Convert.ToInt32(dtHeader2.Rows[0]["FormatVersion"]);
             }
             catch (Exception ex)
             {
@@ -230,9 +233,6 @@ namespace Fenvito.Berichtsgenerator
                 return -1;
             }
 
-            // Throws when the file has no Header row; a missing or non-numeric FormatVersion also
-            // throws here, outside the try block.
-            int version = Convert.ToInt32(dtHeader2.Rows[0]["FormatVersion"]);
             CreateDataTables(version);
             try
             {
@@ -247,6 +247,7 @@ namespace Fenvito.Berichtsgenerator
             }
             catch (Exception ex)
             {
+                errorMsg = ex.Message;
                 Trace.WriteLine(ex.Message);
                 return -1;
             }
@@ -262,14 +263,13 @@ namespace Fenvito.Berichtsgenerator
             dtJoinTables = ds.Tables["JoinTables"];
             dtConditions = ds.Tables["Conditions"];
 
-            StringBuilder tables = new StringBuilder("(");
+            StringBuilder tables = new StringBuilder("('',");
             foreach (DataRow dr in dtTables.Rows)
             {
                 tables.AppendFormat("'{0}',", EscapeSql(dr["Name"]));
             }
-            // Replaces the trailing comma with the closing bracket, e.g. "('a','b'," becomes
-            // "('a','b')". With no table rows this overwrites the opening bracket and the query
-            // gets "IN )".
+            // Replaces the trailing comma with the closing bracket, e.g. "('','a','b'," becomes
+            // "('','a','b')". The empty name keeps the list valid for a file with no table rows.
             tables[tables.Length - 1] = ')';
             
             FenvitoDataTable rt = new FenvitoDataTable(Dbc, "SELECT TabelleID, aTabellenName FROM tabelle WHERE aTabellenName IN " + tables.ToString());
@@ -298,9 +298,8 @@ namespace Fenvito.Berichtsgenerator
             {
                 if (tables2.TryGetValue((int)dr[dcFld_TblID], out tid))
                 {
-                    // LIKE with no wildcard works as an equality match, though a "_" or "%" inside
-                    // a field name still acts as a wildcard. Only the first matching row is used.
-                    using (rtf = Dbc.getResultReaderEx("SELECT DatenbankfeldID,TabelleID FROM datenbankfelder WHERE aFeld LIKE '" + EscapeSql(dr["Name"]) + "' AND TabelleID=" + tid))
+                    // Only the first matching row is used.
+                    using (rtf = Dbc.getResultReaderEx("SELECT DatenbankfeldID,TabelleID FROM datenbankfelder WHERE aFeld = '" + EscapeSql(dr["Name"]) + "' AND TabelleID=" + tid))
                     {
                         if (rtf.Read())
                         {
@@ -472,9 +471,10 @@ namespace Fenvito.Berichtsgenerator
                 }
                 Dbc.Commit();
             }
-            catch
+            catch (Exception ex)
             {
                 Dbc.Rollback();
+                errorMsg = ex.Message;
                 return -1;
             }
             return 1;
@@ -527,7 +527,7 @@ namespace Fenvito.Berichtsgenerator
             sq.Distinct(); //Kein Select Distinct möglich wenn das nicht Distinct sein MUSS
             sq.Select(tbt.aTabellenName, tbt.TabelleID).From(tbt);
             sq.LeftJoin(tjt, tjt.TabelleID == tbt.TabelleID);
-            sq.LeftJoin(fct, fct.TableID == tjt.TabelleID);
+            sq.LeftJoin(fct, fct.TableID == tjt.TableJoinID);
             // Exports every table that is used by a join of this report or by one of its filter
             // conditions.
             sq.Where(tjt.BenutzerReportID == ReportTableID | fct.BenutzerReportID == ReportTableID);
@@ -655,8 +655,9 @@ namespace Fenvito.Berichtsgenerator
                 ds.WriteXml(path, XmlWriteMode.WriteSchema);
                 return 1;
             }
-            catch
+            catch (Exception ex)
             {
+                errorMsg = ex.Message;
                 return -1;
             }
         }
