@@ -617,8 +617,9 @@ namespace UpdateLibrary
                             {
                                 if (zdtTab.GetString(pos_name) != n)
                                     zdtTab[pos_name] = n;
-                                if (zdtTab.GetString(pos_name1) != (idx == -1 ? "" : Table_Mapping[n]))
-                                    zdtTab[pos_name1] = idx == -1 ? "" : Table_Mapping[n];
+                                string newName = idx == -1 ? "" : Table_Mapping[n];
+                                if (zdtTab.GetString(pos_name1) != newName)
+                                    zdtTab[pos_name1] = newName;
                             }
                             zdtTab["Exists"] = 1;
 
