@@ -17,7 +17,7 @@ namespace WindowsControlLibrary.Bzip2
             byte[] mode = Encoding.ASCII.GetBytes((canread ? "rb" : "wb") + "\0");
             fixed (byte* pName = name, pMode = mode)
             {
-                file = Module.BZ2_bzopen((sbyte*)pName, (sbyte*)pMode);
+                file = NativeMethods.BZ2_bzopen((sbyte*)pName, (sbyte*)pMode);
             }
             if (file == null)
             {
@@ -32,7 +32,7 @@ namespace WindowsControlLibrary.Bzip2
             byte[] dest = new byte[len];
             fixed (byte* pDest = dest, pSource = buffer)
             {
-                res = Module.BZ2_bzBuffToBuffCompress((sbyte*)pDest, &len, (sbyte*)pSource, (UInt32)buffer.Length, blockSize, 0, 0);
+                res = NativeMethods.BZ2_bzBuffToBuffCompress((sbyte*)pDest, &len, (sbyte*)pSource, (UInt32)buffer.Length, blockSize, 0, 0);
             }
             if (res != BZ_OK)
             {
@@ -52,7 +52,7 @@ namespace WindowsControlLibrary.Bzip2
                 byte[] dest = new byte[size];
                 fixed (byte* pDest = dest, pSource = buffer)
                 {
-                    res = Module.BZ2_bzBuffToBuffDecompress((sbyte*)pDest, &len, (sbyte*)pSource, (UInt32)buffer.Length, 0, 0);
+                    res = NativeMethods.BZ2_bzBuffToBuffDecompress((sbyte*)pDest, &len, (sbyte*)pSource, (UInt32)buffer.Length, 0, 0);
                 }
                 if (res == BZ_OUTBUFF_FULL)
                 {

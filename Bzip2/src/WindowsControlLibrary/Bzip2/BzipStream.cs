@@ -33,11 +33,10 @@ namespace WindowsControlLibrary.Bzip2
 
         public unsafe override int Read(byte[] buffer, int start, int length)
         {
-            int res;
             // The bytes go through unmanaged memory because the native call needs a fixed pointer;
             // the copy back uses the count the library returns, not the requested length.
             IntPtr ip = Marshal.AllocHGlobal(length);
-            res = Module.BZ2_bzread(file, ip.ToPointer(), length);
+            int res = NativeMethods.BZ2_bzread(file, ip.ToPointer(), length);
             // A negative result from BZ2_bzread is an error of the file.
             if (res < 0)
             {
@@ -53,7 +52,7 @@ namespace WindowsControlLibrary.Bzip2
         {
             IntPtr ip = Marshal.AllocHGlobal(length);
             Marshal.Copy(buffer, start, ip, length);
-            int res = Module.BZ2_bzwrite(file, ip.ToPointer(), length);
+            int res = NativeMethods.BZ2_bzwrite(file, ip.ToPointer(), length);
             Marshal.FreeHGlobal(ip);
             if (res < 0)
                 throw new System.IO.IOException("BZ2_bzwrite");
@@ -76,20 +75,19 @@ namespace WindowsControlLibrary.Bzip2
         {
             // The handle is cleared, so a second Close does not pass it to the library again.
             if (file != null)
-                Module.BZ2_bzclose(file);
+                NativeMethods.BZ2_bzclose(file);
             file = null;
         }
 
         public unsafe override void Flush()
         {
-            Module.BZ2_bzflush(file);
+            NativeMethods.BZ2_bzflush(file);
         }
 
         // CanSeek, CanRead and CanWrite
 
         public override bool CanRead
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
                 return canread;
@@ -98,7 +96,6 @@ namespace WindowsControlLibrary.Bzip2
 
         public override bool CanWrite
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
                 return canwrite;
@@ -107,7 +104,6 @@ namespace WindowsControlLibrary.Bzip2
 
         public override bool CanSeek
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
                 return false;
