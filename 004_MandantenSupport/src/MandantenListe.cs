@@ -200,7 +200,7 @@ namespace Mandanten_Support
 
 				// Undoes the last step of Save first, before the AES decryption, so the two steps
 				// run in the reverse order of Save.
-				CallaTia.CryptoClass.Wurschdel(Data, text.Substring(text.Length / 3, text.Length / 3));
+				CallaTia.CryptoClass.Scramble(Data, text.Substring(text.Length / 3, text.Length / 3));
 
 				System.Security.Cryptography.RijndaelManaged rd;
 				rd = new System.Security.Cryptography.RijndaelManaged();
@@ -674,7 +674,7 @@ namespace Mandanten_Support
 				ms1.Close();
 
 				// Applied after encryption; Load reverses it first.
-				CallaTia.CryptoClass.Wurschdel(Data, text.Substring(text.Length / 3, text.Length / 3));
+				CallaTia.CryptoClass.Scramble(Data, text.Substring(text.Length / 3, text.Length / 3));
 
 				// The file name always gets an 'X' appended, matching Load.
 				using (FileStream fs = new FileStream(Filename + 'X', FileMode.Create, FileAccess.Write, FileShare.None))

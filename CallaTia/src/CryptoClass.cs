@@ -32,7 +32,7 @@ namespace CallaTia
                 Random r = new Random();
                 Byte Rd0 = (Byte)r.Next(0, 255);
                 ms.WriteByte(Rd0);
-                r = new Random((int)Rd0);
+                r = new Random(Rd0);
 
                 Byte[] Buffer = new Byte[maxPassLength + 1];
                 r.NextBytes(Buffer);
@@ -57,10 +57,8 @@ namespace CallaTia
 
             using (MemoryStream ms = new MemoryStream(Value))
             {
-                Random r = new Random();
-
                 Byte Rd0 = (Byte)ms.ReadByte();
-                r = new Random((int)Rd0);
+                Random r = new Random(Rd0);
                 Byte[] Buffer = new Byte[maxPassLength + 1];
                 r.NextBytes(Buffer);
 
@@ -169,7 +167,7 @@ namespace CallaTia
         /// <summary>
         /// Scrambles the bytes in place with the key; the same call undoes it.
         /// </summary>
-        internal static void Wurschdel(byte[] data, string key)
+        internal static void Scramble(byte[] data, string key)
         {
             byte[] k = Encoding.UTF8.GetBytes(key);
             if (k.Length == 0)

@@ -100,8 +100,5 @@ namespace CallaTia.Benutzerverwaltung
 			this.loginTime = LoginTime;
 			this.mandant = Mandant;
 		}
-		static User2()
-		{
-		}
 	}
 }
