@@ -281,11 +281,11 @@ public class MandantenTests
 		Assert.Equal(-1, Liste.Find("mt_a", "127.0.0.1", 3307, "MySQL_Direct"));
 		Liste.bChanged = false;
 		MandantEntry same = Entry("mt_a", "ALPHA", "root", "");
-		Assert.False(same.E_Qual(a));
+		Assert.False(same.DiffersFrom(a));
 		Assert.False(Liste.Add(same));
 		Assert.False(Liste.bChanged);
 		same = Entry("mt_a", "Alpha", "root", "neu");
-		Assert.True(same.E_Qual(a));
+		Assert.True(same.DiffersFrom(a));
 		Assert.False(Liste.Add(same));
 		Assert.True(Liste.bChanged);
 

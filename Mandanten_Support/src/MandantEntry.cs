@@ -109,7 +109,7 @@ namespace Mandanten_Support
 		/// password and the two flags count, compared case-insensitively; the location fields are
 		/// left to Find.
 		/// </summary>
-		public bool E_Qual(MandantEntry me2)
+		public bool DiffersFrom(MandantEntry me2)
 		{
 			return (string.Compare(Mandant, me2.Mandant, true) != 0) ||
 				(string.Compare(Username, me2.Username, true) != 0) ||

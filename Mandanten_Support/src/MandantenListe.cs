@@ -68,7 +68,7 @@ namespace Mandanten_Support
 			// Port 0 counts as the default 3306, so an entry with no port and one with 3306 are
 			// the same database. Names are compared case-insensitively.
 			port = me.Port == 0 ? defPort : me.Port;
-			for (int i = 0; i < (int)mnd_liste.Count; i++)
+			for (int i = 0; i < mnd_liste.Count; i++)
 			{
 				mne = (MandantEntry)mnd_liste[i];
 				uint port2 = mne.Port == 0 ? defPort : mne.Port;
@@ -88,7 +88,7 @@ namespace Mandanten_Support
 			uint port;
 
 			port = Port == 0 ? defPort : Port;
-			for (int i = 0; i < (int)mnd_liste.Count; i++)
+			for (int i = 0; i < mnd_liste.Count; i++)
 			{
 				MandantEntry mne = (MandantEntry)mnd_liste[i];
 				uint port2 = mne.Port == 0 ? defPort : mne.Port;
@@ -105,16 +105,13 @@ namespace Mandanten_Support
 
 		private static string FormatVersion(string ver)
 		{
-			long ass;
-
-			ass = MandantEntry.ConvertVers(ver);
-			return MandantEntry.ConvertVers(ass);
+			return MandantEntry.ConvertVers(MandantEntry.ConvertVers(ver));
 		}
 
 		/// <summary>
 		/// The version fields are normalised before lookup. An existing entry at the same location
-		/// is replaced in place, and bChanged is set only if E_Qual sees a difference. Returns true
-		/// only for a new entry.
+		/// is replaced in place, and bChanged is set only if DiffersFrom sees a difference. Returns
+		/// true only for a new entry.
 		/// </summary>
 		public static bool Add(MandantEntry me)
 		{
@@ -132,7 +129,7 @@ namespace Mandanten_Support
 			}
 			else
 			{
-				bChanged |= me.E_Qual(mnd_liste[i] as MandantEntry);
+				bChanged |= me.DiffersFrom(mnd_liste[i] as MandantEntry);
 				mnd_liste[i] = me;
 				return false;
 			}
@@ -160,11 +157,11 @@ namespace Mandanten_Support
 			return Load(Application.StartupPath + "\\DB_Data2.bin");
 		}
 
-		static byte[] Array1 = new byte[50];
+		static byte[] KeySource = new byte[50];
 
-		static byte[] Array2 = new byte[27];
+		static byte[] IVSource = new byte[27];
 		
-		private static string text = "PLACEHOLDER-SECRET-TEXT-000000000000";
+		private static string scrambleKeySource = "PLACEHOLDER-SECRET-TEXT-000000000000";
 
 		public static bool Load(string Filename)
 		{
@@ -172,7 +169,7 @@ namespace Mandanten_Support
 			{
 				int streamversion = 0;
 				byte[] Data;
-				byte[] DDDD;
+				byte[] Decrypted;
 				BinaryFormatter b = new BinaryFormatter();
 				b.Binder = new MandantEntryDeserializationBinder();
 
@@ -200,28 +197,28 @@ namespace Mandanten_Support
 
 				// Undoes the last step of Save first, before the AES decryption, so the two steps
 				// run in the reverse order of Save.
-				CallaTia.CryptoClass.Scramble(Data, text.Substring(text.Length / 3, text.Length / 3));
+				CallaTia.CryptoClass.Scramble(Data, scrambleKeySource.Substring(scrambleKeySource.Length / 3, scrambleKeySource.Length / 3));
 
 				System.Security.Cryptography.RijndaelManaged rd;
 				rd = new System.Security.Cryptography.RijndaelManaged();
-				byte[] x = new byte[32];
-				Array.Copy(Array1, 4, x, 0, 16);
-				Array.Copy(Array1, 27, x, 16, 16);
-				rd.Key = x;
-				byte[] y = new byte[16];
-				Array.Copy(Array2, 5, y, 0, 16);
-				rd.IV = y;
+				byte[] key = new byte[32];
+				Array.Copy(KeySource, 4, key, 0, 16);
+				Array.Copy(KeySource, 27, key, 16, 16);
+				rd.Key = key;
+				byte[] iv = new byte[16];
+				Array.Copy(IVSource, 5, iv, 0, 16);
+				rd.IV = iv;
 				MemoryStream ms1 = new MemoryStream(Data);
 				System.Security.Cryptography.CryptoStream cs = new System.Security.Cryptography.CryptoStream(
 					ms1, rd.CreateDecryptor(), System.Security.Cryptography.CryptoStreamMode.Read);
-				DDDD = new byte[Data.Length];
-				cs.Read(DDDD, 0, DDDD.Length);
+				Decrypted = new byte[Data.Length];
+				cs.Read(Decrypted, 0, Decrypted.Length);
 				cs.Clear();
 				cs.Close();
 				ms1.Close();
 
 				// Skips the 16 random bytes that Save puts in front of the serialized list.
-				MemoryStream ms = new MemoryStream(DDDD, 16, DDDD.Length - 16);
+				MemoryStream ms = new MemoryStream(Decrypted, 16, Decrypted.Length - 16);
 				mnd_liste = (ArrayList)(b.Deserialize(ms));
 				ms.Close();
 				int gelscht = 0;
@@ -230,7 +227,7 @@ namespace Mandanten_Support
 				for (int i = NrOfOE - 1; i >= 0; i--)
 				{
 					object test = mnd_liste[i];
-					if (!(test is Mandanten_Support.MandantEntry))
+					if (!(test is MandantEntry))
 					{
 						mnd_liste.RemoveAt(i);
 						gelscht++;
@@ -298,10 +295,7 @@ namespace Mandanten_Support
 					string Version = db.gettext("SELECT aFenvitoVersion FROM mandant");
 					me.ZpVers_Mand = Version;
 					me.bFound = true;
-					if (db != null)
-					{
-						db.Close();
-					}
+					db.Close();
 					return true;
 				}
 			}
@@ -328,9 +322,9 @@ namespace Mandanten_Support
 			for (int i = lst.Count - 1; i >= 0; i--)
 			{
 				object oe = lst[i];
-				if (oe is Mandanten_Support.MandantEntry)
+				if (oe is MandantEntry)
 				{
-					(oe as Mandanten_Support.MandantEntry).bCurMandList = false;
+					(oe as MandantEntry).bCurMandList = false;
 				}
 				else
 				{
@@ -350,13 +344,13 @@ namespace Mandanten_Support
 				string mnd = zdt.GetString("aName");
 
 				int pos = Find(dbname, hostname, running_port, iface);
-				Mandanten_Support.MandantEntry x;
+				MandantEntry x;
 				// A new entry starts as active with login root and no password.
 				if (pos < 0)
 				{
 					username = "root";
 					password = "";
-					x = new Mandanten_Support.MandantEntry(dbname, hostname, running_port, iface, mnd, "root", password);
+					x = new MandantEntry(dbname, hostname, running_port, iface, mnd, "root", password);
 					x.ZpVers_Hive = zdt.GetString("aFenvitoVersion");
 					x.CltVers_Hive = zdt.GetString("aClientVersion");
 					x.bCurMandList = true;
@@ -365,7 +359,7 @@ namespace Mandanten_Support
 				}
 				else
 				{
-					x = (Mandanten_Support.MandantEntry)GetList[pos];
+					x = (MandantEntry)GetList[pos];
 					x.bCurMandList = true;
 					x.Mandant = zdt.GetString("aName");
 					x.ZpVers_Hive = FormatVersion(zdt.GetString("aFenvitoVersion"));
@@ -497,7 +491,7 @@ namespace Mandanten_Support
 						{
 							if (db == null)
 							{
-								db = new DatabaseLibrary.DB_Connection("mandanten", "127.0.0.1", 3306, "root", "");
+								db = new DatabaseLibrary.DB_Connection("mandanten", "127.0.0.1", defPort, "root", "");
 							}
 							try
 							{
@@ -539,7 +533,7 @@ namespace Mandanten_Support
 
 		public static void Sync2(WarteWin WWin, bool onlyChecked)
 		{
-			for (int i = 0; i < (int)mnd_liste.Count; i++)
+			for (int i = 0; i < mnd_liste.Count; i++)
 			{
 				MandantEntry me = (MandantEntry)mnd_liste[i];
 				if (!onlyChecked || me.bChecked)
@@ -567,10 +561,8 @@ namespace Mandanten_Support
 			var hostname = me.Hostname_IP;
 			var port = me.Port;
 			var iface = me.Interface;
-			var mnd = me.Mandant;
 			var username = me.Username;
 			var password = me.Password;
-			var active = me.bActive;
 
 			bool modified = false;
 			string version = "";
@@ -616,10 +608,7 @@ namespace Mandanten_Support
 					{
 						version = conn.gettext("SELECT aFenvitoVersion FROM mandant");
 						Trace.WriteLine(hostname + ' ' + port + ' ' + dbname + " -> " + version);
-						if (conn != null)
-						{
-							conn.Close();
-						}
+						conn.Close();
 					}
 					else
 					{
@@ -657,12 +646,12 @@ namespace Mandanten_Support
 				b.Serialize(ms, mnd_liste);
 				System.Security.Cryptography.RijndaelManaged rd;
 				rd = new System.Security.Cryptography.RijndaelManaged();
-				byte[] x = new byte[32];
-				Array.Copy(Array1, 4, x, 0, 16); Array.Copy(Array1, 27, x, 16, 16);
-				rd.Key = x;
-				byte[] y = new byte[16];
-				Array.Copy(Array2, 5, y, 0, 16);
-				rd.IV = y;
+				byte[] key = new byte[32];
+				Array.Copy(KeySource, 4, key, 0, 16); Array.Copy(KeySource, 27, key, 16, 16);
+				rd.Key = key;
+				byte[] iv = new byte[16];
+				Array.Copy(IVSource, 5, iv, 0, 16);
+				rd.IV = iv;
 				MemoryStream ms1 = new MemoryStream();
 				System.Security.Cryptography.CryptoStream cs = new System.Security.Cryptography.CryptoStream(
 					ms1, rd.CreateEncryptor(), System.Security.Cryptography.CryptoStreamMode.Write);
@@ -674,7 +663,7 @@ namespace Mandanten_Support
 				ms1.Close();
 
 				// Applied after encryption; Load reverses it first.
-				CallaTia.CryptoClass.Scramble(Data, text.Substring(text.Length / 3, text.Length / 3));
+				CallaTia.CryptoClass.Scramble(Data, scrambleKeySource.Substring(scrambleKeySource.Length / 3, scrambleKeySource.Length / 3));
 
 				// The file name always gets an 'X' appended, matching Load.
 				using (FileStream fs = new FileStream(Filename + 'X', FileMode.Create, FileAccess.Write, FileShare.None))

@@ -132,7 +132,7 @@ namespace Mandanten_Support
 			MandantEntry old = me.Clone();
 			using (LoginForm lf = new LoginForm(ref me))
 			{
-				if (lf.ShowDialog(this) == DialogResult.OK && me.E_Qual(old))
+				if (lf.ShowDialog(this) == DialogResult.OK && me.DiffersFrom(old))
 					MandantenListe.bChanged = true;
 			}
 			Fill();
