@@ -35,13 +35,13 @@ namespace UpdateLibrary
         public Base_FP_Def(DB_Connection dbc, string ObjType, string ObjName)
         {
             // Backticks in the name are doubled so the name stays quoted.
-            System.Collections.IList rder = dbc.getSingleRow_Raw("SHOW CREATE " + ObjType + " `" + (ObjName == null ? null : ObjName.Replace("`", "``")) + "`");
+            System.Collections.IList row = dbc.getSingleRow_Raw("SHOW CREATE " + ObjType + " `" + (ObjName == null ? null : ObjName.Replace("`", "``")) + "`");
 
             // The CREATE statement in column 2 may come back as bytes; these are decoded with the
             // system default code page.
-            if (rder[2] is byte[])
+            if (row[2] is byte[])
             {
-                MemoryStream ms = new MemoryStream((byte[])rder[2]);
+                MemoryStream ms = new MemoryStream((byte[])row[2]);
                 StreamReader sr = new StreamReader(ms, System.Text.Encoding.Default);
                 // Build parses the statement and returns the object name; the base returns empty.
                 name = Build(sr.ReadToEnd());
@@ -49,7 +49,7 @@ namespace UpdateLibrary
                 ms.Close();
             }
             else
-                name = Build(rder[2].ToString());
+                name = Build(row[2].ToString());
         }
 
         public string Name

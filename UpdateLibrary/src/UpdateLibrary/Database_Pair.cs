@@ -864,7 +864,7 @@ namespace UpdateLibrary
                     else key = kd.Name;
                     // A key whose column list matches an earlier key of the same table is reported
                     // as a pair of lines in aldup. A blank line separates tables with duplicates.
-                    idx = StrIComparer(slKeys, kd.Columns_Str);
+                    idx = IndexOfValueIgnoreCase(slKeys, kd.Columns_Str);
                     if (idx == -1)
                         slKeys.Add(key, kd.Columns_Str);
                     else
@@ -889,7 +889,7 @@ namespace UpdateLibrary
                     // and referenced columns all match.
                     key2 = cd.ref_f_key[0].Columns_Str +
                         cd.RefTable + '.' + cd.RefColumns_Str;
-                    idx = StrIComparer(slKeys, key2);
+                    idx = IndexOfValueIgnoreCase(slKeys, key2);
                     if (idx == -1)
                         slKeys.Add(key, key2);
                     else
@@ -1701,15 +1701,14 @@ namespace UpdateLibrary
                 warte.Show();
                 warte.Invalidate();
                 warte.Update();
-                Database_Pair db1 = this;
                 Generator2 generator2 = new Generator2(dbc_alt);
-                int max_scripts = db1.max_scripts;
+                int max_scripts = this.max_scripts;
 
                 String formFile = null;
                 if (!string.IsNullOrEmpty(formulare))
                 {
                     // form abspeichern
-                    formFile = db1.UpdatePath + '_' + max_scripts + ".sql";
+                    formFile = UpdatePath + '_' + max_scripts + ".sql";
                     StreamWriter formWriter = new StreamWriter(formFile, false, Encoding, 1024);
                     formWriter.Write(formulare);
                     formWriter.Close();
@@ -1717,7 +1716,7 @@ namespace UpdateLibrary
                 }
                 string[] uPaths = new string[max_scripts];
                 for (int i1 = 0; i1 < max_scripts; i1++)
-                    uPaths[i1] = db1.UpdatePath + '_' + i1 + ".sql";
+                    uPaths[i1] = UpdatePath + '_' + i1 + ".sql";
 
                 generator2.max_lines = max_lines;
                 generator2.Progress += new EventHandler(DoProgress);
@@ -1929,7 +1928,7 @@ namespace UpdateLibrary
         {
             string tn;
             bool tr, br;
-            int j = 0, @i = 0;
+            int j = 0, i = 0;
 
             int max1 = tablesN.Length;
             int max2 = tablesA.Length;
@@ -1948,7 +1947,7 @@ namespace UpdateLibrary
                 dbdef.OnProgress(null);
                 // Table_Mapping maps old name to new name. A hit on the new name yields the old
                 // table to pair with, but only if that old table exists.
-                j = StrIComparer(Table_Mapping, tn);
+                j = IndexOfValueIgnoreCase(Table_Mapping, tn);
                 if (j > -1)
                 {
                     key = Table_Mapping.Keys[j];
@@ -1979,7 +1978,7 @@ namespace UpdateLibrary
                     tdA.Tag = StatusTag.Checked;
                     // The pair starts from a fresh array element, so the PStat bits ORed below
                     // start from the default value.
-                    tp = Tab_pairs[@i];
+                    tp = Tab_pairs[i];
                     tp.N = tdN;
                     tp.A = tdA;
                     tp.Tag = StatusTag.None;
@@ -1999,7 +1998,7 @@ namespace UpdateLibrary
                         }
                     }
                     else tdN.Tag = tdN.Tag == StatusTag.Rename ? StatusTag.Ren_Mdfy : StatusTag.Modify;
-                    Tab_pairs[@i++] = tp;
+                    Tab_pairs[i++] = tp;
                 }
                 if (!br)
                 {
@@ -2017,17 +2016,17 @@ namespace UpdateLibrary
                 if (StatusTag.None == tdA2.Tag)
                     tdA2.Tag = Toolz.IsCustom(tdA2.Name) ? StatusTag.Custom_Drop : StatusTag.Drop;
             }
-            if (Tab_pairs.Length == @i)
+            if (Tab_pairs.Length == i)
                 return Tab_pairs;
-            Table_Pair[] tpx = new Table_Pair[@i];
-            Array.Copy(Tab_pairs, tpx, @i);
+            Table_Pair[] tpx = new Table_Pair[i];
+            Array.Copy(Tab_pairs, tpx, i);
             return tpx;
         }
         private View_Pair[] CompareViews(ViewDef[] viewsN, ViewDef[] viewsA, Database_Pair dbdef)
         {
             string tn;
             bool br;
-            int j = 0, @i = 0;
+            int j = 0, i = 0;
 
             int max1 = viewsN.Length;
             int max2 = viewsA.Length;
@@ -2049,7 +2048,7 @@ namespace UpdateLibrary
                     br = true;
                     vdN.Tag = StatusTag.Checked;
                     vdA.Tag = StatusTag.Checked;
-                    vp = vpp[@i];
+                    vp = vpp[i];
                     vp.N = vdN;
                     vp.A = vdA;
                     vp.Tag = StatusTag.None;
@@ -2059,7 +2058,7 @@ namespace UpdateLibrary
                         vdN.definition == vdA.definition)
                         vp.Tag = StatusTag.Checked;
                     else vdN.Tag = StatusTag.Modify;
-                    vpp[@i++] = vp;
+                    vpp[i++] = vp;
                 }
                 if (!br)
                 {
@@ -2071,10 +2070,10 @@ namespace UpdateLibrary
                 if (StatusTag.None == vdA2.Tag)
                     vdA2.Tag = Toolz.IsCustom(vdA2.Name) ? StatusTag.Custom_Drop : StatusTag.Drop;
             }
-            if (vpp.Length == @i)
+            if (vpp.Length == i)
                 return vpp;
-            View_Pair[] vpx = new View_Pair[@i];
-            Array.Copy(vpp, vpx, @i);
+            View_Pair[] vpx = new View_Pair[i];
+            Array.Copy(vpp, vpx, i);
             return vpx;
 
         }
@@ -2198,7 +2197,7 @@ namespace UpdateLibrary
         /// Searches the values, not the keys, case-insensitively and linearly. It returns the
         /// position whose key is the old name mapped to s, or -1.
         /// </summary>
-        static int StrIComparer(SortedList<string, string> l, string s)
+        static int IndexOfValueIgnoreCase(SortedList<string, string> l, string s)
         {
             object ob;
             for (int i = 0; i < l.Count; ++i)
@@ -2217,14 +2216,14 @@ namespace UpdateLibrary
             if (max1 < FieldsA.Count) max1 = FieldsA.Count;
             Field_Pair[] f_pair = new Field_Pair[max1];
             bool renfd;
-            string key_old, key_alt;
+            string key_old, key_neu;
             int idx;
-            int @i = 0;
+            int i = 0;
             FieldDef fd2;
             foreach (FieldDef fd1 in FieldsN.Values)
             {
-                key_alt = fd1.Name;
-                idx = StrIComparer(TableA.Field_Mapping, key_alt);
+                key_neu = fd1.Name;
+                idx = IndexOfValueIgnoreCase(TableA.Field_Mapping, key_neu);
                 if (idx == -1)
                 {
                     key_old = "";
@@ -2234,8 +2233,8 @@ namespace UpdateLibrary
                         // An exact name match stops the search with no rename, and the field is
                         // then found by its own name below. A match that differs only in case is
                         // treated as a rename.
-                        if (key_alt == fa.Name) break;
-                        if (0 == String.Compare(key_alt, fa.Name, true))
+                        if (key_neu == fa.Name) break;
+                        if (0 == String.Compare(key_neu, fa.Name, true))
                         {
                             key_old = fa.Name;
                             renfd = true;
@@ -2248,7 +2247,7 @@ namespace UpdateLibrary
                     key_old = TableA.Field_Mapping.Keys[idx];
                     // A mapping onto the same name, or onto an old field that no longer exists, is
                     // not a rename.
-                    if (0 == String.Compare(key_alt, key_old, true) || !TableA.sl_fielddef.ContainsKey(key_old))
+                    if (0 == String.Compare(key_neu, key_old, true) || !TableA.sl_fielddef.ContainsKey(key_old))
                     {
                         renfd = false;
                         key_old = "";
@@ -2260,20 +2259,20 @@ namespace UpdateLibrary
 
                 if (idx == -1)
                 {
-                    idx = FieldsA.IndexOfKey(key_alt);
+                    idx = FieldsA.IndexOfKey(key_neu);
                 }
                 if (idx != -1)
                 {
                     fd2 = FieldsA.Values[idx];
                     fd2.Tag = StatusTag.Checked;
-                    f_pair[@i].N = fd1;
-                    f_pair[@i].A = fd2;
+                    f_pair[i].N = fd1;
+                    f_pair[i].A = fd2;
                     // Two fields that both satisfy Toolz.IsCustom count as equal even when their
                     // definitions differ.
                     if (!renfd && (CompareFieldsEx(fd1, fd2) || (Toolz.IsCustom(fd1.Name) && Toolz.IsCustom(fd2.Name))))
                     {
                         fd1.Tag = StatusTag.Checked;
-                        f_pair[@i].Tag = StatusTag.Equal;
+                        f_pair[i].Tag = StatusTag.Equal;
                     }
                     else
                     {
@@ -2286,11 +2285,11 @@ namespace UpdateLibrary
                         {
                             fd1.Tag = StatusTag.Modify;
                         }
-                        f_pair[@i].Tag = StatusTag.Not_Equal;
+                        f_pair[i].Tag = StatusTag.Not_Equal;
                         fd1.stat = 'm';
                         ps = PairStatus.None;
                     }
-                    ++@i;
+                    ++i;
                 }
                 else
                 {
@@ -2306,10 +2305,10 @@ namespace UpdateLibrary
                     ps = PairStatus.None;
                 }
             }
-            if (f_pair.Length == @i)
+            if (f_pair.Length == i)
                 return f_pair;
-            Field_Pair[] fx = new Field_Pair[@i];
-            Array.Copy(f_pair, fx, @i);
+            Field_Pair[] fx = new Field_Pair[i];
+            Array.Copy(f_pair, fx, i);
             return fx;
         }
         private bool CompareFieldsEx(FieldDef fdN, FieldDef fdA)

@@ -96,7 +96,7 @@ namespace UpdateLibrary
                         if (def[i + 1].ToUpper() == "SET")
                         {
                             i += 2;
-                            Charset = def[(i)];
+                            Charset = def[i];
                         }
                         break;
                     case "COLLATE":

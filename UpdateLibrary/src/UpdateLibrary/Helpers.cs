@@ -200,7 +200,7 @@ namespace UpdateLibrary
                 }
 
                 // Without a match Offset stays 0 and the whole buffer is copied unchanged.
-                NewStream.Write(tB, Offset, Convert.ToInt32(tB.Length - Offset));
+                NewStream.Write(tB, Offset, tB.Length - Offset);
                 NewStream.Position = 0;
             }
 
@@ -232,7 +232,7 @@ namespace UpdateLibrary
                         NewStream.WriteByte(Convert.ToByte(zeichen));
                 }
 
-                NewStream.Write(tB, Offset, Convert.ToInt32(tB.Length - Offset));
+                NewStream.Write(tB, Offset, tB.Length - Offset);
                 NewStream.Position = 0;
             }
 

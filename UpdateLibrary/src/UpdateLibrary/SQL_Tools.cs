@@ -27,7 +27,7 @@ namespace UpdateLibrary
 		{
 			int i;
 			char[] crlf = { '\r', '\n' };
-			String[] sl = ViewDef.Spliddor(sql, 0);
+			String[] sl = ViewDef.Tokenize(sql, 0);
 			String[] slu = new String[sl.Length];
 			String[] parm;
 			String parmu;
@@ -360,7 +360,7 @@ namespace UpdateLibrary
 		{
 			int i;
 			char[] crlf = { '\r', '\n' };
-			String[] sl = ViewDef.Spliddor(sql, 0);
+			String[] sl = ViewDef.Tokenize(sql, 0);
 			String[] slu = new String[sl.Length];
 			String[] parm;
 			String parmu;

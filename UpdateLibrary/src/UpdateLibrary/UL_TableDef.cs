@@ -93,7 +93,7 @@ namespace UpdateLibrary
 		private string Build(string sql)
 		{
 			//sehr stark an TableDef angelehnt
-			string[] a = Spliddor(sql, 0);
+			string[] a = Tokenize(sql, 0);
 
 			string name;
 			string viewName="";
@@ -171,7 +171,7 @@ namespace UpdateLibrary
 			sb.Append("  " + definition + "\r\n");
 			if (check_option != "")
 				sb.Append("  WITH " + check_option + " CHECK OPTION");
-			return sb.Append(';').ToString(); ;
+			return sb.Append(';').ToString();
 		}
 
 		public string Drop_Script()
@@ -325,12 +325,11 @@ namespace UpdateLibrary
 			int KeyDefCount = 0;
 			int FieldDefCount = 0;
 			int ConstraintCount = 0;
-			string tableName = sql;
+			string tableName = "";
 
-			string[] defs = tableName.Split('\n');
+			string[] defs = sql.Split('\n');
 			char[] trimmer = new char[] { ',', '\r' };
 			string keywort;
-			tableName = "";
 			for (int i = 0; i < defs.Length; i++)
 			{
 				// Drops the trailing comma and carriage return of each line, so tokens have no
@@ -544,7 +543,7 @@ namespace UpdateLibrary
 			sb.Append("ALTER TABLE `" + Name + '`');
 
 			sb.Append(Gen_Script());
-			return sb.ToString(); ;
+			return sb.ToString();
 		}
 		public string Gen_Script()
 		{

@@ -11,7 +11,7 @@ namespace UpdateLibrary
 		/// stays whole, a quoted name right before '(' ends its token, a token that ends a line
 		/// keeps its '\n', and ';' is a token of its own.
 		/// </summary>
-		public static string[] Spliddor(string sql, int start)
+		public static string[] Tokenize(string sql, int start)
 		{
 			List<string> tokens = new List<string>();
 			StringBuilder tok = new StringBuilder();
